@@ -1,0 +1,39 @@
+using System.Collections.Generic;
+using SimpleJSON;
+using GalmeVan.Server;
+using GalmeVan.Server.Results;
+
+namespace GalmeVan.Server.Results
+{
+    public class Competitions : List<Competition>, IResult
+    {
+        
+        public string toJSON()
+        {
+            JSONClass result = new JSONClass();
+            foreach (var elt in this)
+            {
+                // Index -1 appends to the array. An empty list never creates the "competitions"
+                // key.
+                result["competitions"][-1] = elt.toJSON();
+                
+            }
+            return result.ToJSON(1);
+        }
+
+        public void parseJSON(string json)
+        {
+            JSONNode js = JSON.Parse(json);
+            // Always clear first
+            Clear();
+            // Expects a bare JSON array. An element that is not a JSON object makes the cast
+            // throw.
+            foreach (JSONClass elt in js.AsArray)
+            {
+                Competition c = new Competition();
+                c.parseJSON(elt.ToString());
+                Add(c);
+            }
+        }
+    }
+}

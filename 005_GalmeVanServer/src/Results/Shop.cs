@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SimpleJSON;
+
+namespace GalmeVan.Server.Results 
+{
+    /// <summary>
+    /// Represents a shop which contains ShopItem objects that can be purchased
+    /// with points.
+    /// </summary>
+    public class Shop : List<ShopItem>, IResult 
+    {       
+        
+	    /// <summary>
+	    /// Serialises to a JSON object.
+	    /// </summary>
+	    /// <returns>The JSON object as a string.</returns>
+        public string toJSON()
+        {
+            // The output wraps the items in a "shopItems" array inside an object, but parseJSON
+            // reads a bare top-level array, so the two forms do not round-trip.
+            JSONClass root = new JSONClass();
+            foreach (ShopItem i in this)
+            {
+                root["shopItems"][-1] = i.toJSON();
+            }       
+            return root.ToJSON(1);
+        }
+
+        /// <summary>
+        /// Serialises from a JSON String.
+        /// </summary>
+        /// <param name="json"></param>
+        public void parseJSON(string json)
+        {
+            JSONNode root = JSON.Parse(json);
+            if (null == root) { return; }
+            // The shop is cleared only after parsing succeeds, so invalid JSON leaves the current
+            // items in place.
+            this.Clear();
+            foreach (JSONClass child in root.AsArray)
+            {
+                ShopItem item = new ShopItem();
+                item.parseJSON(child.ToString());
+                this.Add(item);
+            }
+        }
+    }
+}
