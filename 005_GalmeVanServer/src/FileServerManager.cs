@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Net;
 using System.Security.Cryptography;
 using ICSharpCode.SharpZipLib.Zip;
-using GalmeVan.Utils;
+using BelbeTia.Utils;
 using System.IO;
 
 namespace GalmeVan.Server
@@ -35,7 +35,7 @@ namespace GalmeVan.Server
 
 		public FileServerManager (string serverUrl, string serverUrlPath, string userName, string password, string cachePath)
 		{
-			_webServiceClient = new GalmeVan.Utils.WebServiceClient(serverUrl, userName, password);
+			_webServiceClient = new WebServiceClient(serverUrl, userName, password);
 			_username = userName;
 			_password = password;
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using SimpleJSON;
 
-using GalmeVan.Utils;
+using BelbeTia.Utils;
 using System.IO;
 
 namespace GalmeVan.Server
@@ -52,7 +52,7 @@ namespace GalmeVan.Server
 
 		public ResourceServerManager (string serverUrl, string serverPathUrl, string userName, string password, string persistentDataPath)
 		{
-			_webServiceClient = new GalmeVan.Utils.WebServiceClient(serverUrl, userName, password);
+			_webServiceClient = new WebServiceClient(serverUrl, userName, password);
 			_pendingList = new List<AssetInfo>();
 			ServerPathUrl = serverPathUrl;
 		}

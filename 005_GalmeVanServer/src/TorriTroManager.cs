@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using GalmeVan.Server.Results;
 using SimpleJSON;
 
-using GalmeVan.Utils;
+using BelbeTia.Utils;
 
 namespace GalmeVan.Server
 {
@@ -136,7 +136,7 @@ namespace GalmeVan.Server
 				if (responseObject["shop_activities"] != null){
 					foreach (JSONClass shopActivityReturn in responseObject["shop_activities"].AsArray){
 						ShopActivity shopActivity = new ShopActivity();
-						shopActivity.parseJSON(shopActivityReturn);	
+						shopActivity.parseJSON(shopActivityReturn.ToString());	
 						returnValue.Add (shopActivity);
 					}
 				}
