@@ -106,7 +106,7 @@ namespace GalmeVan.Server.Results
             {
                 // Assigning to index -1 appends to the "fixtures" array. The array only appears in
                 // the output when at least one fixture exists.
-                root["fixtures"][-1] = f.toJSON();
+                root["fixtures"][-1] = JSON.Parse(f.toJSON());
             }
             return root.ToJSON(1);
         }
