@@ -228,7 +228,7 @@ namespace CalteTro {
 		}
 
 		internal bool SetPropertyData(string keyValues) {
-			return _accountServerManager.SetCloudData (AccountServerManager.UserPropertyType.PROPERTY, keyValues);
+			return _accountServerManager.SetCloudData (AccountServerManager.UserPropertyType.user_properties, keyValues);
 		}
 
 		internal bool SetCoins(string keyValues) {
@@ -240,15 +240,15 @@ namespace CalteTro {
 		}
 
 		internal bool SetAccountData(string keyValues) {
-			return _accountServerManager.SetCloudData (AccountServerManager.UserPropertyType.ACCOUNT, keyValues);
+			return _accountServerManager.SetCloudData (AccountServerManager.UserPropertyType.user_accounts, keyValues);
 		}
 
 		internal bool SetDeviceData(string keyValues) {
-			return _accountServerManager.SetCloudData (AccountServerManager.UserPropertyType.DEVICE, keyValues);
+			return _accountServerManager.SetCloudData (AccountServerManager.UserPropertyType.user_devices, keyValues);
 		}
 
 		internal bool SetActivityData(string keyValues) {
-			return _accountServerManager.SetCloudData (AccountServerManager.UserPropertyType.ACTIVITY, keyValues);
+			return _accountServerManager.SetCloudData (AccountServerManager.UserPropertyType.user_activities, keyValues);
 		}
 		#endregion // API
 
@@ -437,13 +437,13 @@ namespace CalteTro {
 		/// <param name="data">Data.</param>
 		protected bool SendDeviceData(Dictionary<string, string> data)
 		{
-			if (Utilities.ValidateData (data, DeviceMandatoryKeys)) {
+			if (ValidateData (data, DeviceMandatoryKeys)) {
 				// The ids are written into the caller's dictionary after validation, so they
 				// overwrite any values the caller supplied.
 				data ["account_id"] = _accountServerManager.AccountId;
 				data ["device_id"] = _accountServerManager.DeviceId;
 				
-				SetDeviceData (Utilities.MapToString (data));
+				SetDeviceData (MapToString (data));
 				return true;
 			} 
 			return false;
@@ -472,12 +472,12 @@ namespace CalteTro {
 		/// <param name="data">Data.</param>
 		protected bool SendActivityData(Dictionary<string, string> data)
 		{
-			if (Utilities.ValidateData (data, ActivityMandatoryKeys)) {
+			if (ValidateData (data, ActivityMandatoryKeys)) {
 				data ["account_id"] = _accountServerManager.AccountId;
 				data ["device_id"] = _accountServerManager.DeviceId;
 				data ["app_id"] = this.AppId;
 				
-				SetActivityData (Utilities.MapToString (data));
+				SetActivityData (MapToString (data));
 				return true;
 			} 
 			return false;
@@ -490,7 +490,7 @@ namespace CalteTro {
 		/// <param name="data">Data.</param>
 		protected bool SendPropertyData(Dictionary<string, string> data)
 		{
-			if (Utilities.ValidateData (data, PropertyMandatoryKeys)) {
+			if (ValidateData (data, PropertyMandatoryKeys)) {
 
 				// An empty key would serialize as "=value", which MapToDictionary on the receiving
 				// side would read back with an empty key.
@@ -501,7 +501,7 @@ namespace CalteTro {
 				}
 
 				data ["account_id"] = _accountServerManager.AccountId;
-				SetPropertyData (Utilities.MapToString (data));
+				SetPropertyData (MapToString (data));
 				return true;
 			}
 			return false;
@@ -536,7 +536,7 @@ namespace CalteTro {
 			var deviceInfo = GetDeviceInfo();
 			if (!string.IsNullOrEmpty(deviceInfo)) {
 				Debug.Log("DeviceInfo=" + deviceInfo);
-				SendDeviceData(Utilities.MapToDictionary(deviceInfo));
+				SendDeviceData(MapToDictionary(deviceInfo));
 			}
 			
 			// send profile data (if available)
@@ -574,7 +574,7 @@ namespace CalteTro {
 			// send device data (if available)
 			var deviceInfo = GetDeviceInfo();
 			if (!string.IsNullOrEmpty(deviceInfo)) {
-				SendDeviceData(Utilities.MapToDictionary(deviceInfo));
+				SendDeviceData(MapToDictionary(deviceInfo));
 			}
 			
 			// Anonymous login raises "LoggedOut", not "LoggedIn", so listeners treat it as a
@@ -609,7 +609,7 @@ namespace CalteTro {
 			// send device data (if available)
 			var deviceInfo = GetDeviceInfo();
 			if (!string.IsNullOrEmpty(deviceInfo)) {
-				SendDeviceData(Utilities.MapToDictionary(deviceInfo));
+				SendDeviceData(MapToDictionary(deviceInfo));
 			}
 
 			Events.instance.Raise(new GameEvent("LoggedOut"));
@@ -622,8 +622,8 @@ namespace CalteTro {
 		/// <param name="data">Data.</param>
 		protected bool SendAccountData(Dictionary<string, string> data)
 		{
-			if (Utilities.ValidateData (data, AccountMandatoryKeys)) {
-				SetAccountData (Utilities.MapToString (data));
+			if (ValidateData (data, AccountMandatoryKeys)) {
+				SetAccountData (MapToString (data));
 				return true;
 			} 
 			return false;
@@ -642,7 +642,7 @@ namespace CalteTro {
 				var commaSeparatedByteArray = System.Convert.ToBase64String(profilePictureAsBytes);
 				
 				var profilePictureAsText = "profile_picture=" + commaSeparatedByteArray;
-				SendPropertyData(Utilities.MapToDictionary (profilePictureAsText));
+				SendPropertyData(MapToDictionary (profilePictureAsText));
 
 				// A copy is kept so the stored picture does not depend on the caller's texture
 				// staying alive.

@@ -91,7 +91,7 @@ public class CompetitionList : MonoBehaviour {
             GameManager.Instance.HideLoadingDialog(1f);
         }
         else {
-            GameManager.Instance.HideLoadingDialog();
+            GameManager.Instance.HideLoadingDialog(0f);
         }
 	}
 }

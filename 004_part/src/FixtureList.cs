@@ -2,7 +2,6 @@ using UnityEngine;
 using LorvoLor;
 using CalteTro.EventSystem;
 using GalmeVan.Server.Results;
-using GalmeVan.Server.Configuration;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
 using System.Collections.Generic;

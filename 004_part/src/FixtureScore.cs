@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using GalmeVan.Server.Configuration;
 using CalteTro.EventSystem;
 using LorvoLor;
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.SocialPlatforms;
 using GalmeVan.Server.Results;
 using CalteTro;
 using CalteTro.EventSystem;

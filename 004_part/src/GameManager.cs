@@ -3,17 +3,12 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-// Utility Libraries
-using Boomlagoon.JSON;
-
 // Server Libraries
-using BelbeTia.Server;
 using GalmeVan.Server.Results;
 
 // Unity Libraries
 using CalteTro;
 using LorvoLor;
-using LorvoLor.Responses;
 using CalteTro.EventSystem;
 using UnityEngine.UI;
 
@@ -51,6 +46,7 @@ public class GameManager : MonoBehaviour {
 	private bool _isPerfectPositionShot; //SpecialFX Logo confirmation
 	private bool _isPerfectZone;
 	private bool _isExtraBall;
+	private int _extraBallShots;
 	private bool _targetHit;
 	private Vector3 _playerPosition;
 	private Vector3 _wind;
@@ -836,6 +832,8 @@ public class GameManager : MonoBehaviour {
 					// Remove Ball Sprite
 					if(!_isExtraBall){
 						Events.instance.Raise(new GameEvent("RemoveBall"));
+					} else if (++_extraBallShots == 3) {
+						Events.instance.Raise(new GameEvent("ExtraBallOver"));
 					}
 
 					// Check shot result
@@ -1060,6 +1058,7 @@ public class GameManager : MonoBehaviour {
 			}
 			case "ExtraBallPurchase": { 
 				_isExtraBall = true;
+				_extraBallShots = 0;
 				break;
 			}
 			case "ExtraBallOver": { 
@@ -1389,5 +1388,7 @@ public class GameManager : MonoBehaviour {
 	}
 	
 	public Dictionary<string, GameObject> _managers = new Dictionary<string, GameObject>();
+
+	public GalmeVan.Managers.Player Player = new GalmeVan.Managers.Player();
 	
 }

@@ -112,7 +112,7 @@ public class ShopList : MonoBehaviour
     /// </summary>
     IEnumerator UpdateShop()
     {
-        GameManager.Instance.ShowLoadingDialog();
+        GameManager.Instance.ShowLoadingDialog(10f);
         
         // Clear grid content
 	    CleanContent();

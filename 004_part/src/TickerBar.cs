@@ -81,7 +81,7 @@ public class TickerBar : ScrollRect {
 	}
 	private RectTransform CreateNewsPrefab(INewsItem newsItem)
 	{
-		if (newsItem.GetNewsItemType () == NewsItemType.ScoreNewsItem) {
+		if (newsItem.GetNewsItemType () == NewsItemType.score) {
 			ScoreNewsItem scoreItem = newsItem as ScoreNewsItem;
 			GameObject go = (GameObject) Object.Instantiate(Resources.Load("prefabs/ScoreNews"));
 			GameObject pn = go.transform.FindChild("PlayerName").gameObject;
@@ -102,7 +102,7 @@ public class TickerBar : ScrollRect {
 			}
 			go.SetActive(false);
 			return go.transform as RectTransform;
-		} else if (newsItem.GetNewsItemType () == NewsItemType.TextNewsItem) {
+		} else if (newsItem.GetNewsItemType () == NewsItemType.text) {
 			TextNewsItem textItem = newsItem as TextNewsItem;
 			GameObject go = (GameObject) Object.Instantiate(Resources.Load ("prefabs/TextNews"));
 			if(go) {

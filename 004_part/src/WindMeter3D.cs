@@ -1,5 +1,4 @@
 using UnityEngine;
-using PlayfulSystems.DebugTool;
 using CalteTro.EventSystem;
 
 public class WindMeter3D : MonoBehaviour

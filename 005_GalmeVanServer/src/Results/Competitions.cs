@@ -7,7 +7,27 @@ namespace GalmeVan.Server.Results
 {
     public class Competitions : List<Competition>, IResult
     {
-        
+        /// <summary>
+        /// The competition with this id; throws KeyNotFoundException when there is none.
+        /// </summary>
+        public Competition this[string competitionId]
+        {
+            get
+            {
+                Competition competition = Find(c => c.competitionId == competitionId);
+                if (competition == null)
+                {
+                    throw new KeyNotFoundException("No competition " + competitionId);
+                }
+                return competition;
+            }
+        }
+
+        public bool ContainsKey(string competitionId)
+        {
+            return Exists(c => c.competitionId == competitionId);
+        }
+
         public string toJSON()
         {
             JSONClass result = new JSONClass();

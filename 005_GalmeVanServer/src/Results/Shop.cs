@@ -11,6 +11,10 @@ namespace GalmeVan.Server.Results
     /// </summary>
     public class Shop : List<ShopItem>, IResult 
     {       
+        /// <summary>
+        /// Id of the online shop, sent among the tags of a shop search.
+        /// </summary>
+        public const string ID_SHOP_ONLINE = "shop_online";
         
 	    /// <summary>
 	    /// Serialises to a JSON object.
