@@ -525,8 +525,7 @@ public class GameManager : MonoBehaviour {
 					int multiplynum = int.Parse(cameraPointField[1]);
 					
 					// A bought perfect zone replaces the zone value with PerfectScore but keeps
-					// the multiplier, so "low_scoreX3" gives 1000 × 3 = 3000. The flag is cleared
-					// only by a goal with three fields.
+					// the multiplier, so "low_scoreX3" gives 1000 × 3 = 3000.
 					if (_isPerfectZone) {
 						// This is +=, so two goal events in one shot add up. _shotScore goes back
 						// to zero only at ShotBegin.
@@ -858,8 +857,9 @@ public class GameManager : MonoBehaviour {
 					// Continue to result
 					Events.instance.Raise(new GameEvent("ShotResultBegin", string.Empty + _shotScore));
 
-					// Double score and the target hit apply to one shot only.
+					// Double score, perfect zone and the target hit apply to one shot only.
 					_isDoubleScoreShot = false;
+					_isPerfectZone = false;
 					_targetHit = false;
 					
 					Debug.Log("Session Score = " + _sessionScore);
@@ -1184,7 +1184,7 @@ public class GameManager : MonoBehaviour {
 		// Only allow one toast in the scene at the same time
 		PopupMessage genericToast = Component.FindObjectOfType(typeof(PopupMessage)) as PopupMessage; 
 		if (genericToast != null) {
-			Destroy(genericToast);
+			Destroy(genericToast.gameObject);
 		}
 	
 		GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");

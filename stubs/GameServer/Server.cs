@@ -240,7 +240,9 @@ namespace GameServer
 
         JSONNode Assign(JSONNode request)
         {
-            JSONNode media = seed["media"].Children.FirstOrDefault(m => Meets(m, request));
+            // The media tagged with the inventory id, else one holding every requested tag.
+            JSONNode media = seed["media"].Children.FirstOrDefault(m => Values(m["tags"]).Contains(request["inventoryId"].Value))
+                ?? seed["media"].Children.FirstOrDefault(m => Meets(m, request));
             if (media == null)
                 return null;
             var answer = new JSONClass();

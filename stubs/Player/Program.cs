@@ -36,8 +36,20 @@ static class Program
 		Host.LoadScene("Frontend");
 		new GameObject("GameLauncher").AddComponent<GameLauncher>();
 		Debug.Log("Type an event (e.g. Practice, Login Facebook, Back) or quit.");
+		// What the player would see, printed: the events the game raises, the requests the servers
+		// answered and the objects on the Canvas.
+		Events.instance.AddListener<GameEvent>(e => Debug.Log("  event " + e.EventName + (e.EventParameter.Length > 0 ? " " + e.EventParameter : "")));
+		int answered = 0;
+		string shown = "";
 		Host.RunUntilQuit(30, () =>
 		{
+			List<string> requests = server.Requests;
+			for (; answered < requests.Count; answered++)
+				Debug.Log("  server " + requests[answered]);
+			GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
+			string onCanvas = canvas == null ? "" : string.Join(", ", canvas.transform.Cast<Transform>().Select(t => t.name).ToArray());
+			if (onCanvas != shown)
+				Debug.Log("  canvas: " + (shown = onCanvas));
 			string line;
 			while (lines.TryDequeue(out line))
 			{

@@ -18,6 +18,7 @@ namespace Game.Tests
         public readonly GameServer.Server Server;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N"));
         public readonly List<GameEvent> Raised = new List<GameEvent>();
+        static bool warm;
 
         public GameWorld(params string[] serializedLines)
         {
@@ -28,9 +29,16 @@ namespace Game.Tests
                 if (f.Name.TrimStart('_') == "applicationIsQuitting" || (f.DeclaringType == typeof(Events) && f.FieldType == typeof(Events)))
                     f.SetValue(null, f.FieldType == typeof(bool) ? (object)false : null);
             }
+            FBHost.SetUser(null, null, null);
             Directory.CreateDirectory(Folder);
             Host.SetFolders(Folder, Folder, Path.Combine(Folder, "cache"), Path.Combine(Folder, "StreamingAssets"));
             Server = GameServer.Server.Start(0);
+            if (!warm)
+            {
+                // Mono's first web requests, made at once on pool threads, wait seconds for threads.
+                new BelbeTia.Utils.WebServiceClient(Server.Url, "", "").GetData("/competitions/appId/rugbykick");
+                warm = true;
+            }
             string serialized = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "serialized.txt");
             foreach (string line in File.ReadAllLines(serialized))
                 Host.AddSerializedLine(line.Replace("http://127.0.0.1:8090", Server.Url));

@@ -118,7 +118,11 @@ namespace BelbeTia.AnalyticsServer
 			{
 				if (response.result.IsCompleted)
 				{
-					response.returnValue = response.EndInvoke();
+					try {
+						response.returnValue = response.EndInvoke();
+					} catch ( InvalidOperationException ) {
+						//Server not reached: the view is dropped.
+					}
 					responsesToReturn.Add(response);
 				}
 			}
