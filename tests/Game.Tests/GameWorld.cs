@@ -29,7 +29,7 @@ namespace Game.Tests
                 if (f.Name.TrimStart('_') == "applicationIsQuitting" || (f.DeclaringType == typeof(Events) && f.FieldType == typeof(Events)))
                     f.SetValue(null, f.FieldType == typeof(bool) ? (object)false : null);
             }
-            FBHost.SetUser(null, null, null);
+            FB.Logout();
             Directory.CreateDirectory(Folder);
             Host.SetFolders(Folder, Folder, Path.Combine(Folder, "cache"), Path.Combine(Folder, "StreamingAssets"));
             Server = GameServer.Server.Start(0);

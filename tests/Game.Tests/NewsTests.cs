@@ -18,6 +18,7 @@ namespace Game.Tests
 				world.Step(2);
 				world.Raise("Login", "Facebook");
 				Assert.True(world.StepUntil(() => world.Server.Records("accounts").Any(a => a["full_name"].Value == "Ann Kick")));
+				world.Step();
 				TorriTroManagerUnity.Instance.SubmitScore("worldcup-1", "teamA", 700);
 				Assert.True(world.StepUntil(() => world.Server.Requests.Any(r => r.StartsWith("PUT"))));
 				var content = new GameObject("Content").AddComponent<HorizontalLayoutGroup>().transform;
