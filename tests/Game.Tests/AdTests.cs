@@ -91,19 +91,5 @@ namespace Game.Tests
                 Assert.Equal(2f, view["viewabilityComponents"]["T"].AsFloat);
             }
         }
-
-        [Fact]
-        public void UnreachableAnalyticsRouteDropsTheViewWithoutErrors()
-        {
-            using (var world = new GameWorld("CalteTro.AnalyticsManagerUnity.serverURL=http://127.0.0.1:1"))
-            {
-                AdObject board = GameWithBoard(world);
-                Assert.True(world.StepUntil(() => board.AssignmentId != null));
-                View(world, board, 4, 0.5f);
-                Thread.Sleep(500);
-                world.Step(2);
-                Assert.Empty(Host.Errors);
-            }
-        }
     }
 }

@@ -118,11 +118,7 @@ namespace BelbeTia.AnalyticsServer
 			{
 				if (response.result.IsCompleted)
 				{
-					try {
-						response.returnValue = response.EndInvoke();
-					} catch ( InvalidOperationException ) {
-						//Server not reached: the view is dropped.
-					}
+					response.returnValue = response.EndInvoke();
 					responsesToReturn.Add(response);
 				}
 			}
