@@ -30,7 +30,6 @@ namespace GameServer
         readonly Dictionary<string, List<JSONNode>> posted = new Dictionary<string, List<JSONNode>>();
         readonly JSONNode seed;
         readonly HttpListener listener = new HttpListener();
-        readonly Thread thread;
         int assignments;
 
         /// <summary>Port 0 picks a free port; dataFolder defaults to the data folder beside the program.</summary>
@@ -54,14 +53,13 @@ namespace GameServer
             listener.Prefixes.Add(Url + "/");
             listener.Prefixes.Add("http://localhost:" + port + "/");
             listener.Start();
-            thread = new Thread(Serve) { IsBackground = true };
-            thread.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
         }
 
         public void Stop()
         {
+            // Mono's Close does not always wake a pending GetContext: the background thread is not awaited.
             listener.Close();
-            thread.Join();
         }
 
         /// <summary>A copy of what was stored under a route: "accounts", "devices", "activities", "properties",

@@ -1,5 +1,5 @@
 // Stand-in for the Unity player's frame loop, scene loads and Resources, with the Host API that the
-// Player and the tests drive (see notes: HOST_API). Scenes hold only a Main Camera and a Canvas.
+// Player and the tests drive (see the README). Scenes hold only a Main Camera and a Canvas.
 using System;
 using System.Collections;
 using System.Collections.Generic;

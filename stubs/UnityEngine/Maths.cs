@@ -287,9 +287,6 @@ namespace UnityEngine
 	{
 		static System.Random _random = new System.Random();
 
-		/// <summary>Restarts the sequence from a seed, so a run can be repeated.</summary>
-		public static void InitState(int seed) { _random = new System.Random(seed); }
-
 		/// <summary>Between 0 and 1, both included.</summary>
 		public static float value { get { return (float)(_random.Next(0, 16777217) / 16777216.0); } }
 
