@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using CalteTro;
 using CalteTro.EventSystem;
-using GalmeVan.Server.Results;
 using LorvoLor;
 
 namespace GalmeVan.Managers

@@ -22,10 +22,8 @@ namespace SimpleJSON
         public virtual JSONNode this[string key] { get { return new JSONLazyCreator(this, key); } set { } }
         public virtual JSONNode this[int index] { get { return new JSONLazyCreator(this, null); } set { } }
         public virtual string Value { get { return ""; } set { } }
-        public virtual int Count { get { return 0; } }
         public virtual IEnumerable<JSONNode> Children { get { yield break; } }
         public virtual void Add(JSONNode item) { }
-        public virtual void Add(string key, JSONNode item) { this[key] = item; }
 
         public virtual JSONArray AsArray { get { return this as JSONArray; } }
         public virtual JSONClass AsObject { get { return this as JSONClass; } }
@@ -205,7 +203,6 @@ namespace SimpleJSON
             }
         }
         public override JSONNode this[string key] { get { return new JSONLazyCreator(this, null); } set { list.Add(value); } }
-        public override int Count { get { return list.Count; } }
         public override IEnumerable<JSONNode> Children { get { return list; } }
         public override void Add(JSONNode item) { list.Add(item); }
 
@@ -244,10 +241,8 @@ namespace SimpleJSON
             get { return index >= 0 && index < items.Count ? items[index].Value : new JSONLazyCreator(this, null); }
             set { if (index >= 0 && index < items.Count) items[index] = new KeyValuePair<string, JSONNode>(items[index].Key, value); }
         }
-        public override int Count { get { return items.Count; } }
         public override IEnumerable<JSONNode> Children { get { return items.Select(kv => kv.Value); } }
-        public override void Add(JSONNode item) { Add("", item); }
-        public override void Add(string key, JSONNode item) { this[key] = item; }
+        public override void Add(JSONNode item) { this[""] = item; }
         protected override IEnumerator Enumerate() { return items.GetEnumerator(); }
 
         int IndexOf(string key) { return items.FindIndex(kv => kv.Key == key); }
@@ -321,7 +316,6 @@ namespace SimpleJSON
         {
             if (made != null) made.Add(item); else Make(new JSONArray()).Add(item);
         }
-        public override void Add(string k, JSONNode item) { this[k] = item; }
         public override JSONArray AsArray { get { return made != null ? made.AsArray : Make(new JSONArray()); } }
         public override JSONClass AsObject { get { return made != null ? made.AsObject : Make(new JSONClass()); } }
         public override string Value

@@ -26,9 +26,6 @@ namespace UnityEngine
 			World.Reset();
 			Time.time = Time.deltaTime = 0;
 			Input.Reset();
-			Screen.width = 720;
-			Screen.height = 1280;
-			Application.platform = RuntimePlatform.Android;
 			Application.loadedLevel = 0;
 			Application.loadedLevelName = "";
 			PlayerPrefs.Forget();
@@ -70,24 +67,16 @@ namespace UnityEngine
 			}
 		}
 
-		public static void SetPlatform(RuntimePlatform platform) { Application.platform = platform; }
-
-		public static void SetScreen(int width, int height) { Screen.width = width; Screen.height = height; }
-
 		public static void SetMouse(float x, float y, bool button0)
 		{
 			Input.mousePosition = new Vector3(x, y, 0);
 			Input.held[0] = button0;
 		}
 
-		public static void SetTouches(params Touch[] touches) { Input.touches = touches; }
-
 		public static void SetKey(KeyCode key, bool held)
 		{
 			if (held) Input.keys.Add(key); else Input.keys.Remove(key);
 		}
-
-		public static void SetDeviceOrientation(DeviceOrientation orientation) { Input.deviceOrientation = orientation; }
 	}
 
 	internal static class World

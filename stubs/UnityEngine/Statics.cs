@@ -34,7 +34,6 @@ namespace UnityEngine
 
 	public struct Touch
 	{
-		public int fingerId { get; set; }
 		public Vector2 position { get; set; }
 		public TouchPhase phase { get; set; }
 	}
@@ -52,9 +51,9 @@ namespace UnityEngine
 		internal static readonly HashSet<KeyCode> keys = new HashSet<KeyCode>();
 
 		public static Vector3 mousePosition { get; internal set; }
-		public static Touch[] touches { get; internal set; } = new Touch[0];
+		public static Touch[] touches { get; } = new Touch[0];
 		public static int touchCount { get { return touches.Length; } }
-		public static DeviceOrientation deviceOrientation { get; internal set; } = DeviceOrientation.Portrait;
+		public static DeviceOrientation deviceOrientation { get; } = DeviceOrientation.Portrait;
 
 		public static bool GetMouseButtonDown(int button) { return down[button]; }
 		public static bool GetMouseButtonUp(int button) { return up[button]; }
@@ -75,8 +74,6 @@ namespace UnityEngine
 			Array.Clear(held, 0, 3); Array.Clear(before, 0, 3); Array.Clear(down, 0, 3); Array.Clear(up, 0, 3);
 			keys.Clear();
 			mousePosition = Vector3.zero;
-			touches = new Touch[0];
-			deviceOrientation = DeviceOrientation.Portrait;
 		}
 	}
 
@@ -88,8 +85,8 @@ namespace UnityEngine
 
 	public static class Screen
 	{
-		public static int width { get; internal set; } = 720;
-		public static int height { get; internal set; } = 1280;
+		public static int width { get; } = 720;
+		public static int height { get; } = 1280;
 		public static ScreenOrientation orientation { get; set; } = ScreenOrientation.Portrait;
 		public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
 	}
@@ -102,7 +99,7 @@ namespace UnityEngine
 		public static string dataPath { get; internal set; }
 		public static string temporaryCachePath { get; internal set; }
 		public static string streamingAssetsPath { get; internal set; }
-		public static RuntimePlatform platform { get; internal set; } = RuntimePlatform.Android;
+		public static RuntimePlatform platform { get; } = RuntimePlatform.Android;
 		public static bool isPlaying { get { return true; } }
 		public static int targetFrameRate { get; set; } = -1;
 		public static int loadedLevel { get; internal set; }

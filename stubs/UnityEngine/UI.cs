@@ -63,8 +63,6 @@ namespace UnityEngine.UI
 	public class ScrollRect : MonoBehaviour
 	{
 		public RectTransform content;
-		public bool horizontal = true;
-		public bool vertical = true;
 		bool _dragging;
 		Vector2 _pointerStart;
 		Vector3 _contentStart;
@@ -81,7 +79,7 @@ namespace UnityEngine.UI
 		{
 			if (!_dragging) return;
 			Vector2 d = eventData.position - _pointerStart;
-			content.localPosition = _contentStart + new Vector3(horizontal ? d.x : 0, vertical ? d.y : 0, 0);
+			content.localPosition = _contentStart + new Vector3(d.x, d.y, 0);
 		}
 
 		public virtual void OnEndDrag(PointerEventData eventData) { _dragging = false; }
