@@ -713,8 +713,8 @@ namespace CalteTro {
 		}
 		
 		/// <summary>
-		/// Joins pairs as "k=v;k=v". Keys or values that contain ';' or '=' do not survive a round
-		/// trip through MapToDictionary.
+		/// Joins pairs as "k=v;k=v". Keys that contain ';' or '=', and values that contain ';', do
+		/// not survive a round trip through MapToDictionary.
 		/// </summary>
 		protected static string MapToString(Dictionary<string, string> map)
 		{
@@ -740,9 +740,8 @@ namespace CalteTro {
 			
 			foreach (string pair in map.Split(';'))
 			{
-				// A pair with more than one '=' splits into more than two parts and is dropped;
-				// for example, "a=b=c" is ignored.
-				var keyValue = pair.Split('=');
+				// A pair is split at its first '=' only; for example, "a=b=c" gives a = "b=c".
+				var keyValue = pair.Split(new[] { '=' }, 2);
 				if (keyValue.Length == 2)
 				{
 					result[keyValue[0]] = keyValue[1];

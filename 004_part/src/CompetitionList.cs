@@ -10,6 +10,7 @@ using LorvoLor;
 
 public class CompetitionList : MonoBehaviour {
 	public Transform competitionInfoPrefab;
+	private bool _updating;
 	
 	// Use this for initialization
 	void Start () {
@@ -40,6 +41,11 @@ public class CompetitionList : MonoBehaviour {
 	/// Rebuilds all competition cards, ordered by start date, inside the scroll snap.
 	/// </summary>
 	IEnumerator UpdateCompetitions() {
+		// One rebuild at a time: a later one waits until the running one has added its cards.
+		while (_updating) {
+			yield return null;
+		}
+		_updating = true;
 		bool reloadScreens = true;
 		var snapScript = gameObject.GetComponent<HorizontalScrollSnap>() as HorizontalScrollSnap;
         var currentCompetitionInfo = GetComponentsInChildren<CompetitionInfo>();
@@ -93,5 +99,6 @@ public class CompetitionList : MonoBehaviour {
         else {
             GameManager.Instance.HideLoadingDialog(0f);
         }
+		_updating = false;
 	}
 }

@@ -66,22 +66,23 @@ public class FacebookProvider : MonoBehaviour, IAuthenticationProvider
 		return true;
 	}
 
+	// Invite, share and send return whether the SDK opened its dialogue: only for a signed-in user.
 	public bool InviteFriends()
 	{
 		FB.AppRequest(InviteMessage, filters: new List<object> { "app_non_users" }, title: InviteTitle, callback: OnDialogResult);
-		return true;
+		return FB.IsLoggedIn;
 	}
 
 	public bool ShareWithFriends()
 	{
 		FB.Feed(link: ShareLink, linkName: ShareName, linkDescription: ShareDescription, callback: OnDialogResult);
-		return true;
+		return FB.IsLoggedIn;
 	}
 
 	public bool SendToFriends()
 	{
 		FB.AppRequest(FriendsMessage, filters: new List<object> { "app_users" }, title: InviteTitle, callback: OnDialogResult);
-		return true;
+		return FB.IsLoggedIn;
 	}
 
 	private void OnLoginResult(FBResult result)

@@ -16,6 +16,7 @@ using CalteTro;
 public class FixtureList : MonoBehaviour
 {
 	public Transform fixtureInfoPrefab;
+	private bool _updating;
 	private void Start()
 	{		
 		Events.instance.AddListener<GameEvent>(OnGameEvent);
@@ -59,9 +60,14 @@ public class FixtureList : MonoBehaviour
 	/// of stalling one.
 	/// </summary>
 	IEnumerator UpdateFixtures() {
+		// One rebuild at a time: a later one waits until the running one has built its pages.
+		while (_updating) {
+			yield return null;
+		}
 		// Throws if the selected competition has not been loaded into Competitions yet.
 		Competition competition = TorriTroManagerUnity.Instance.Competitions [TorriTroManagerUnity.Instance.SelectedCompetition];
 		
+		_updating = true;
 		try {
 			// Sort fixtures by start date
 			List<Fixture> fixturesList = competition.fixtures.OrderBy (o => o.startDate).ToList ();
@@ -133,6 +139,7 @@ public class FixtureList : MonoBehaviour
 				fixtureInfo.gameObject.SetActive(false);
 			}
 		} finally {
+			_updating = false;
 			GameManager.Instance.HideLoadingDialog(1f);
 		}
 		

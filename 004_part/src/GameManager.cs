@@ -573,6 +573,8 @@ public class GameManager : MonoBehaviour {
 
 				// Check if we have a user-selected fixture
 				_selectedCompetition = TorriTroManagerUnity.Instance.SelectedCompetition;
+				// A countdown that ran out ends only its own fixture's match.
+				_isMatchOver = _isMatchOver && _selectedFixture == TorriTroManagerUnity.Instance.SelectedFixture;
 				_selectedFixture = TorriTroManagerUnity.Instance.SelectedFixture;
 				_selectedTeam = TorriTroManagerUnity.Instance.SelectedTeam;
 
@@ -994,6 +996,7 @@ public class GameManager : MonoBehaviour {
 			}
 			
 			case "CountdownEnd" : {
+				_isMatchOver = true;
 				break;	
 			}
 			

@@ -54,6 +54,7 @@ namespace Game.Tests
 				Assert.True(world.StepUntil(() => Has(world, "accounts", "account_id", "fb1", "full_name", "Sean Kelly")
 					&& Has(world, "devices", "account_id", "fb1", "device_id", device)
 					&& Has(world, "properties", "account_id", "fb1", "value", "Sean")
+					&& Has(world, "properties", "account_id", "fb1", "name", "profile_picture")
 					&& Has(world, "activities", "type", "Login", "description", "Facebook")));
 				Assert.True(Has(world, "activities", "type", "Login", "location", "53.5,-6.25"));
 
@@ -94,6 +95,13 @@ namespace Game.Tests
 					&& Has(world, "activities", "type", "Share", "description", "Facebook")
 					&& Has(world, "activities", "type", "Share", "description", "Screenshot")
 					&& Has(world, "activities", "action", "invite", "location", "53.5,-6.25")));
+
+				world.Raise("Logout");
+				world.Raise("Share");
+				world.Raise("Send");
+				world.Raise("DynamicResourceUpdate", "after");
+				Assert.True(world.StepUntil(() => Has(world, "activities", "type", "Update", "description", "after")));
+				Assert.False(Has(world, "activities", "type", "Share", "account_id", AccountManagerUnity.Instance.DeviceId));
 			}
 		}
 

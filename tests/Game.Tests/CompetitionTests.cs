@@ -74,10 +74,13 @@ namespace Game.Tests
 			{
 				CompetitionList list = Cards(world);
 				TorriTro.Competitions.Add(new Competition { competitionId = "sevens", name = "Sevens", startDate = new System.DateTime(2014, 1, 1) });
+				world.Raise("RefreshCompetitions");
+				world.Raise("RefreshCompetitions");
+				world.Step(8);
+				Assert.Equal(new[] { "sevens", "worldcup" }, list.GetComponentsInChildren<CompetitionInfo>().Select(c => c.competition.competitionId));
 				PlayerPrefs.SetInt("SelectedCompetitionIndex", 1);
 				world.Raise("RefreshCompetitions");
 				world.Step(5);
-				Assert.Equal(new[] { "sevens", "worldcup" }, list.GetComponentsInChildren<CompetitionInfo>().Select(c => c.competition.competitionId));
 				Assert.Equal(1, list.GetComponent<HorizontalScrollSnap>().CurrentPage);
 				Assert.Equal(0, PlayerPrefs.GetInt("SelectedCompetitionIndex", -1));
 				NoErrors();
@@ -113,8 +116,10 @@ namespace Game.Tests
 			Loaded(world, "TeamSelect");
 			var list = new GameObject("Fixtures").AddComponent<FixtureList>();
 			list.gameObject.AddComponent<HorizontalScrollSnap>();
-			Assert.True(world.StepUntil(() => world.WasRaised("RefreshCompetition")));
-			world.Step(5);
+			// A refresh while the first pages are built, as when the server answers at once.
+			world.Raise("RefreshCompetition", "worldcup");
+			Assert.True(world.StepUntil(() => world.Raised.Count(e => e.EventName == "RefreshCompetition") > 1));
+			world.Step(8);
 			return list.GetComponentsInChildren<FixtureInfo>();
 		}
 
@@ -147,6 +152,7 @@ namespace Game.Tests
 			{
 				FixtureInfo[] pages = Pages(world);
 				int built = pages[0].transform.parent.childCount;
+				Assert.Equal(2, built);
 				var fixtures = TorriTro.Competitions["worldcup"].fixtures;
 				fixtures.Reverse();
 				world.Raise("RefreshCompetition", "worldcup");
@@ -271,6 +277,28 @@ namespace Game.Tests
 				Assert.True(world.StepUntil(() => TorriTro.Competitions["worldcup"].fixtures[0].teamAScore == 500));
 				Assert.Contains(world.Server.Records("news"), n => n["playerName"].Value == "Ann Kick" && n["team"].Value == "Ireland");
 				NoErrors();
+			}
+		}
+
+		[Fact]
+		public void AnEndedCountdownStopsItsFixturesScoreButNotAnotherRunningFixtures()
+		{
+			using (var world = new GameWorld("GameLauncher.InitialBallCount=1"))
+			{
+				Loaded(world, "Game", "worldcup-1", true);
+				world.Step(2);
+				world.Raise("CountdownEnd");
+				Kick(world);
+				world.Raise("PlayAgain");
+				world.Step(2);
+				Assert.True(world.WasRaised("PractiseMode"));
+				Kick(world);
+				TorriTro.Competitions["worldcup"].fixtures.Find(f => f.fixtureId == "worldcup-2").status = "running";
+				TorriTro.SelectedFixture = "worldcup-2";
+				world.Raise("PlayAgain");
+				Kick(world);
+				Assert.True(world.StepUntil(() => world.Server.Requests.Contains("PUT /fixtures/worldcup-2?alt=scoreIncrement")));
+				Assert.DoesNotContain("PUT /fixtures/worldcup-1?alt=scoreIncrement", world.Server.Requests);
 			}
 		}
 

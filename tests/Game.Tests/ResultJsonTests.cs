@@ -1,5 +1,6 @@
 using System;
 using GalmeVan.Server.Results;
+using SimpleJSON;
 using Xunit;
 
 namespace Game.Tests
@@ -25,7 +26,7 @@ namespace Game.Tests
             Assert.Equal("f2", back.fixtures[1].fixtureId);
         }
 
-        // Competitions and Shop write a wrapping object but read the server's bare array.
+        // Competitions and Shop write their items in a wrapping object but read the server's bare array.
         [Fact]
         public void CompetitionsAndShopParseTheServersArrays()
         {
@@ -34,12 +35,16 @@ namespace Game.Tests
             cs.parseJSON(json);
             cs.parseJSON(json);
             Assert.Equal(new[] { "c1", "c2" }, cs.ConvertAll(c => c.competitionId));
+            cs.parseJSON(JSON.Parse(cs.toJSON())["competitions"].ToString());
+            Assert.Equal(new[] { "c1", "c2" }, cs.ConvertAll(c => c.competitionId));
 
             var shop = new Shop();
             shop.parseJSON("[" + new ShopItem("k1", "Ball", 50) { description = "gold" }.toJSON() + "," + new ShopItem("k2", "Tee", 7).toJSON() + "]");
             Assert.Equal(2, shop.Count);
             Assert.Equal(new object[] { "k1", "Ball", "gold", 50 }, new object[] { shop[0].itemKey, shop[0].name, shop[0].description, shop[0].price });
             Assert.Equal(7, shop[1].price);
+            shop.parseJSON(JSON.Parse(shop.toJSON())["shopItems"].ToString());
+            Assert.Equal(new object[] { "k1", "k2" }, shop.ConvertAll(i => (object)i.itemKey));
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace GalmeVan.Server.Results
             {
                 // Index -1 appends to the array. An empty list never creates the "competitions"
                 // key.
-                result["competitions"][-1] = elt.toJSON();
+                result["competitions"][-1] = JSON.Parse(elt.toJSON());
                 
             }
             return result.ToJSON(1);

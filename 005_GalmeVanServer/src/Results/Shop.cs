@@ -27,7 +27,7 @@ namespace GalmeVan.Server.Results
             JSONClass root = new JSONClass();
             foreach (ShopItem i in this)
             {
-                root["shopItems"][-1] = i.toJSON();
+                root["shopItems"][-1] = JSON.Parse(i.toJSON());
             }       
             return root.ToJSON(1);
         }

@@ -550,8 +550,8 @@ namespace BelbeTia.AccountServer
         #endregion
 
         /// <summary>
-        /// Turns a "k1=v1;k2=v2" string into a JSON body. Items without exactly one '=' are
-        /// skipped, and a value that contains '=' is dropped as a result.
+        /// Turns a "k1=v1;k2=v2" string into a JSON body. Each item is split at its first '=';
+        /// items without one are skipped.
         /// </summary>
         private string FormatKeyValues(UserPropertyType model, string keyValues)
         {
@@ -570,7 +570,7 @@ namespace BelbeTia.AccountServer
                     {
                         response = response + ",";
                     }
-                    string[] keyValue = keyValueList[i].Split(new Char[] { '=' });
+                    string[] keyValue = keyValueList[i].Split(new Char[] { '=' }, 2);
                     if (keyValue.Length == 2)
                     {
                         response = response + "{";
@@ -599,7 +599,7 @@ namespace BelbeTia.AccountServer
                 int count = 0;
                 for (int i = 0; i < keyValueList.Length; i++)
                 {
-                    string[] keyValue = keyValueList[i].Split(new Char[] { '=' });
+                    string[] keyValue = keyValueList[i].Split(new Char[] { '=' }, 2);
                     if (keyValue.Length == 2)
                     {
                         if (count != 0)
@@ -896,7 +896,7 @@ namespace BelbeTia.AccountServer
             string section = GetPropertyKey(model);
             foreach (string item in keyValues.Split(new Char[] { ';' }))
             {
-                string[] array = item.Split(new Char[] { '=' });
+                string[] array = item.Split(new Char[] { '=' }, 2);
                 if (array.Length == 2)
                 {
                     propertyList[array[0]] = array[1];
