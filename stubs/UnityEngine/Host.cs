@@ -562,6 +562,13 @@ namespace UnityEngine
 				return items;
 			}
 			if (typeof(Object).IsAssignableFrom(type)) return value.Length == 0 ? null : Resources.Load(value, type);
+			if (type == typeof(Vector3))
+			{
+				// "x y z", as the scripts write vectors.
+				float[] xyz = Array.ConvertAll(value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries),
+					v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture));
+				return new Vector3(xyz[0], xyz[1], xyz[2]);
+			}
 			return System.Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
 		}
 	}

@@ -11,8 +11,6 @@ namespace Game.Tests
 {
 	public class CompetitionTests : System.IDisposable
 	{
-		const string CardPrefab = "prefab Prefabs/CompetitionInfo: components=CompetitionInfo; children=competitionName:Image,competitionName/defaultText:Text,competitionDescription:Text,competitionLogo:Image,PlayButton:CompetitionButtonController";
-		const string CardLine = "CompetitionList.competitionInfoPrefab=Prefabs/CompetitionInfo";
 		static TorriTroManagerUnity TorriTro { get { return TorriTroManagerUnity.Instance; } }
 
 		static void NoErrors() { Assert.True(Host.Errors.Count == 0, string.Join("\n", Host.Errors)); }
@@ -52,7 +50,7 @@ namespace Game.Tests
 		[Fact]
 		public void ContestSelectShowsTheServersCompetitionsAsCards()
 		{
-			using (var world = new GameWorld(CardPrefab, CardLine))
+			using (var world = new GameWorld())
 			{
 				CompetitionList list = Cards(world);
 				var card = list.GetComponentsInChildren<CompetitionInfo>().Single();
@@ -70,7 +68,7 @@ namespace Game.Tests
 		[Fact]
 		public void CardsFollowStartDatesAndARebuildReplacesThemAtTheStoredPage()
 		{
-			using (var world = new GameWorld(CardPrefab, CardLine))
+			using (var world = new GameWorld())
 			{
 				CompetitionList list = Cards(world);
 				TorriTro.Competitions.Add(new Competition { competitionId = "sevens", name = "Sevens", startDate = new System.DateTime(2014, 1, 1) });
@@ -95,7 +93,6 @@ namespace Game.Tests
 				world.Start("ContestSelect");
 				var button = new GameObject("PlayButton").AddComponent<CompetitionButtonController>();
 				button.competitionInfo = "worldcup";
-				button.SceneToLaunch = "TeamSelect";
 				button.Selector = new GameObject("Selector").AddComponent<Image>().gameObject;
 				button.onClick();
 				world.Step();
@@ -107,8 +104,6 @@ namespace Game.Tests
 				NoErrors();
 			}
 		}
-
-		static readonly string[] PageLines = { "prefab Prefabs/FixtureInfo: components=FixtureInfo; children=Trophy:Trophy", "FixtureList.fixtureInfoPrefab=Prefabs/FixtureInfo" };
 
 		static FixtureInfo[] Pages(GameWorld world)
 		{
@@ -128,7 +123,7 @@ namespace Game.Tests
 		[Fact]
 		public void TeamSelectShowsAPagePerFixtureAndATeamChoiceStartsTheGame()
 		{
-			using (var world = new GameWorld(PageLines))
+			using (var world = new GameWorld())
 			{
 				TorriTro.SelectedFixture = "worldcup-2";
 				TorriTro.Predictions["worldcup-2"] = "teamA";
@@ -148,7 +143,7 @@ namespace Game.Tests
 		[Fact]
 		public void FixturePagesAreReusedAndHiddenOnARefreshAndNothingIsAskedWithoutACompetition()
 		{
-			using (var world = new GameWorld(PageLines))
+			using (var world = new GameWorld())
 			{
 				FixtureInfo[] pages = Pages(world);
 				int built = pages[0].transform.parent.childCount;
@@ -165,7 +160,7 @@ namespace Game.Tests
 				Assert.Equal(new[] { true, false }, pages.Select(p => p.gameObject.activeSelf));
 				NoErrors();
 			}
-			using (var world = new GameWorld(PageLines))
+			using (var world = new GameWorld())
 			{
 				world.Start("TeamSelect");
 				new GameObject("Fixtures").AddComponent<FixtureList>().gameObject.AddComponent<HorizontalScrollSnap>();

@@ -112,7 +112,7 @@ namespace Game.Tests
 		[Fact]
 		public void ADialogueButtonOpensTheXpDialogueWithItsList()
 		{
-			using (var world = Started("prefab Prefabs/XPDialogue: components=XPDialogue; children=" + Modal + "XPDialogueItemList/Viewport/Content"))
+			using (var world = Started())
 			{
 				var button = new GameObject("XP").AddComponent<DialogueButton>();
 				button.dialoguePrefab = Resources.Load<GameObject>("Prefabs/XPDialogue").transform;

@@ -11,7 +11,7 @@ namespace Game.Tests
 		[Fact]
 		public void TheTickerScrollsTheServersNewsAndAsksAgainEvery10Seconds()
 		{
-			using (var world = new GameWorld("UnityEngine.UI.LayoutElement.minWidth=300"))
+			using (var world = new GameWorld())
 			{
 				FBHost.SetUser("fb-8", "Ann Kick", "Ann");
 				world.Start();

@@ -69,20 +69,13 @@ namespace Game.Tests
                 foreach (var view in new[] { "IntroCamView 0 30 -30", "IdleCamView 0 3 -6", "GoalCamView 0 10 60", "CoinsCamView 0 10 10", "BallRoot/BallPosition/FlyCamView 0 1 -3" })
                     Add(view.Split(' ')[0], Utilities.ParseVector3(view.Substring(view.IndexOf(' '))), Vector3.one);
                 Ball = Wire<Ball>(Root.transform.Find("BallRoot").gameObject);
-                Ball.Gravity = new Vector3(0, -9.81f, 0);
-                Ball.CoeffecientOfRestitution = 0.5f;
-                Ball.CoeffecientOfWind = Ball.CoeffecientOfSpin = 2;
                 Ball.StopDelayOnScore = 0;
-                var points = Wire<Points>(Goal);
-                points.Accumulators = new List<string> { "x2", "x3" };
-                points.guiCoin = Resources.Load<GameObject>("Prefabs/GUICoinMovement");
+                Wire<Points>(Goal);
                 Add("Swipe", typeof(Swipe));
                 Wire<Lives>(Add("Lives", typeof(Animation)));
                 Wire<MyScore>(Add("MyScore", typeof(Animation)));
                 Add("CoinsText", typeof(Text), typeof(Animation));
-                var message = Wire<ShotMessage>(Add("ShotMessage", typeof(Image), typeof(Animation)));
-                message.MissedSprite = "missed";
-                message.Timeout = 1500;
+                Wire<ShotMessage>(Add("ShotMessage", typeof(Image), typeof(Animation)));
             }
 
             public void Dispose() => W.Dispose();
@@ -166,8 +159,6 @@ namespace Game.Tests
             using (var s = new Scene())
             {
                 var tee = GameObject.Find("TeeStand").GetComponent<TeeStand>();
-                tee.Gravity = s.Ball.Gravity;
-                tee.CoeffecientOfRestitution = 0.5f;
                 s.Until("ShotBegin");
                 float top;
                 s.Shoot("0 0 0", "TakeShot", "1 0 0");
@@ -220,11 +211,8 @@ namespace Game.Tests
             {
                 s.Add("Bonus", Vector3.zero, Vector3.one * 20, typeof(SpriteRenderer));
                 var target = s.Wire<Target>(s.Add("Target", new Vector3(0, 10, 20), new Vector3(12.8f, 12.8f, 1), typeof(MeshRenderer)));
-                target.PrecisionTarget = "precision";
-                target.ShotTarget = "shot";
-                target.coinPreFab = Resources.Load<GameObject>("Prefabs/Coin");
                 s.Until("ShotBegin");
-                foreach (var kind in new[] { "precision", "shot" })
+                foreach (var kind in new[] { target.PrecisionTarget, target.ShotTarget })
                 {
                     while (target.Bonus.GetComponent<SpriteRenderer>().sprite?.name != kind)
                         s.W.Raise("ShotBegin");
@@ -248,9 +236,7 @@ namespace Game.Tests
                 var distance = s.Wire<DistanceMeter3D>(s.Add("DistanceMeter3D"));
                 var arrow = s.Add("WindDirection");
                 s.Add("WindStrength", typeof(Image));
-                var wind2 = s.Wire<WindMeter2D>(s.Add("WindMeter2D"));
-                wind2.StrengthPrefix = "wind";
-                wind2.StrengthCount = 5;
+                s.Wire<WindMeter2D>(s.Add("WindMeter2D"));
                 s.Add("Wall", new Vector3(0, 10, 20), new Vector3(40, 40, 1), typeof(MeshCollider)).AddComponent<Collider>().Deflection = Collider.DeflectionType.ForwardBack;
                 var flash = s.Wire<Flash>(s.Add("Flash"));
                 s.Until("ShotBegin");

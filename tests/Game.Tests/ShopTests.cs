@@ -14,7 +14,7 @@ namespace Game.Tests
 
         const string BallPrefab = "prefab Prefabs/Ball: components=Ball; children=BallPosition/BallMesh:MeshRenderer,BallTrail:TrailRenderer,Pitch:MeshRenderer,TeeStand:MeshRenderer";
 
-        const string PointsPrefab = "prefab Prefabs/Points: components=Points+MeshRenderer; children=Score:SpriteRenderer+Animation,Accumulator:SpriteRenderer+Animation,Panel:SpriteRenderer+Animation,Burst:SpriteRenderer+Animation,guiCoin:GUICoinMovement";
+        const string PointsPrefab = "prefab Prefabs/Points: components=Points+MeshRenderer; children=Score:SpriteRenderer+Animation,Accumulator:SpriteRenderer+Animation,Panel:SpriteRenderer+Animation,Burst:SpriteRenderer+Animation";
 
         static GameWorld Game(string user = null, params string[] lines)
         {
@@ -143,7 +143,7 @@ namespace Game.Tests
         [Fact]
         public void DoubleScoreAndPerfectZoneScoreTheNextGoal()
         {
-            using (var world = Game(null, "Points.Accumulators=x2,x3"))
+            using (var world = Game())
             {
                 Points points = Spawn("Prefabs/Points").GetComponent<Points>();
                 Session(world);
