@@ -86,6 +86,7 @@ namespace CalteTro {
 		/// </summary>
 		public void OnDestroy()
 		{
+			Events.instance.RemoveListener<GameEvent>(this.OnGameEvent);
 		}
 		
 		/// <summary>
@@ -111,8 +112,9 @@ namespace CalteTro {
 						gameObject = new GameObject();
 						gameObject.name = singletonObject;
 					}
-					// Keeps the singleton across scene loads; FindObjectOfType can return a
-					// component on an object other than the one just named.
+					// The named object marks the singleton for later copies; FindObjectOfType can
+					// return a component on another object, so that object is kept across scene
+					// loads as well.
 					DontDestroyOnLoad(gameObject);
 					_instance = (AccountManagerUnity) FindObjectOfType(typeof(AccountManagerUnity));
 					
@@ -120,6 +122,7 @@ namespace CalteTro {
 					if (_instance == null) {
 						_instance = gameObject.AddComponent<AccountManagerUnity>();
 					}
+					DontDestroyOnLoad(_instance.gameObject);
 				}
 
 				return _instance;
@@ -588,6 +591,7 @@ namespace CalteTro {
 		public void Logout() {
 			Debug.Log("Logout");
 
+			Destroy(this.UserProfilePicture);
 			this.UserProfilePicture = null;
 
 			// Local data is reset before the account record is built, so AccountId here is
@@ -646,6 +650,7 @@ namespace CalteTro {
 
 				// A copy is kept so the stored picture does not depend on the caller's texture
 				// staying alive.
+				Destroy(this.UserProfilePicture);
 				this.UserProfilePicture = (Texture2D)MonoBehaviour.Instantiate(profilePicture);
 				
 				Events.instance.Raise(new GameEvent("ProfilePictureUpdated"));
@@ -752,9 +757,9 @@ namespace CalteTro {
 		}
 
 		public string GetDeviceInfo(string providerName = "") {
-			// vendor_id carries SystemInfo.deviceType, and the providerName argument is not used.
+			// vendor_id carries the device's unique identifier, and the providerName argument is not used.
 			string deviceInfo =
-				"vendor_id=" + SystemInfo.deviceType + 
+				"vendor_id=" + SystemInfo.deviceUniqueIdentifier + 
 				";name=" + SystemInfo.deviceName + 
 				";model=" + SystemInfo.deviceModel + 
 				";platform=" + ((Application.platform == RuntimePlatform.Android) ? "Android" : ((Application.platform == RuntimePlatform.IPhonePlayer) ? "iOS" : "Not Supported (" + Application.platform.ToString() + ")")) +

@@ -72,6 +72,28 @@ namespace Game.Tests
 			}
 		}
 
+		[Fact]
+		public void AScenePlacedManagerIsKeptOnceReadAndStopsListeningWhenDestroyed()
+		{
+			using (var world = new GameWorld())
+			{
+				Host.LoadScene("Frontend");
+				new GameObject("Accounts").AddComponent<AccountManagerUnity>();
+				world.Step();
+				Host.LoadScene("Game");
+				world.Raise("DynamicResourceUpdate", "gone");
+
+				var placed = new GameObject("Accounts").AddComponent<AccountManagerUnity>();
+				world.Step();
+				Assert.Same(placed, AccountManagerUnity.Instance);
+				Host.LoadScene("Frontend");
+				Assert.Same(placed, AccountManagerUnity.Instance);
+				world.Raise("DynamicResourceUpdate", "kept");
+				Assert.True(world.StepUntil(() => Has(world, "activities", "type", "Update", "description", "kept")));
+				Assert.False(Has(world, "activities", "type", "Update", "description", "gone"));
+			}
+		}
+
 		internal static string Captured(System.Action act)
 		{
 			var old = System.Console.Out;
