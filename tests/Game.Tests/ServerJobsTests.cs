@@ -203,5 +203,17 @@ namespace Game.Tests
             Assert.Equal(FileServerManager.FileState.Corrupted, file.State);
             Assert.False(Directory.Exists(file.UnpackPath));
         }
+
+        [Fact]
+        public void PropertyWithTheLettersNullAndATrailingSemicolonIsStoredAndReadBack()
+        {
+            var account = Account();
+            account.SetCloudData(Model.user_properties, "motto=annulled;");
+            WaitFor(() => Server.Records("properties").Count == 1);
+            account.GetCloudData(Model.user_properties, "motto");
+            Assert.Equal("annulled", Poll(account.ProcessGetResponses)[0].Value);
+            account.SearchData(new[] { "device-1" }, new[] { "motto" });
+            Assert.Equal("annulled", JSON.Parse(Poll(account.ProcessPostResponses)[0].Value)["data"][0]["value"].Value);
+        }
     }
 }

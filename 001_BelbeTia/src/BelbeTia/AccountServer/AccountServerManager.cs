@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 
 using BelbeTia.Utils;
 using SimpleJSON;
@@ -184,10 +185,9 @@ namespace BelbeTia.AccountServer
                         string value = asyncResult.requestDelegate.EndInvoke(asyncResult.result);
                         if (!string.IsNullOrEmpty(value))
                         {
-                            // Turns JSON nulls into empty strings before parsing. This is a plain
-                            // text replace, so the word "null" inside a string value is rewritten
-                            // as well.
-                            value = value.Replace("null", "\"\"");
+                            // Turns JSON nulls into empty strings before parsing; the letters
+                            // "null" inside a string value are left as they are.
+                            value = JsonNullsToEmpty(value);
                             JSONNode jsonResponse = JSON.Parse(value);
                             if (jsonResponse != null)
                             {
@@ -227,7 +227,7 @@ namespace BelbeTia.AccountServer
                         string value = asyncResult.requestDelegate.EndInvoke(asyncResult.result);
                         if (!string.IsNullOrEmpty(value))
                         {
-                            value = value.Replace("null", "\"\"");
+                            value = JsonNullsToEmpty(value);
                             // For user_properties the server returns name/value row objects; for
                             // every other model each field of a row is taken as its own key.
                             asyncResult.Value = ParseJsonResponseValues(value, (asyncResult.Model == UserPropertyType.user_properties), asyncResult.Key);
@@ -265,7 +265,7 @@ namespace BelbeTia.AccountServer
                         string value = asyncResult.requestDelegate.EndInvoke(asyncResult.result);
                         if (!string.IsNullOrEmpty(value))
                         {
-                            asyncResult.Value = value.Replace("null", "\"\"");
+                            asyncResult.Value = JsonNullsToEmpty(value);
                             postDataResults.Add(asyncResult); // Store response for processing
                         }
                     }
@@ -447,8 +447,8 @@ namespace BelbeTia.AccountServer
 
         /// <summary>
         /// For user_properties only the named key is fetched; for other models the key is ignored
-        /// in the query and only stored, so it can filter the reply later. Values are placed in the
-        /// query string without URL encoding.
+        /// in the query and only stored, so it can filter the reply later. Query values are URL
+        /// encoded.
         /// </summary>
         public bool GetCloudData(UserPropertyType model, string key)
         {
@@ -458,11 +458,11 @@ namespace BelbeTia.AccountServer
                 string url = "";
                 if (model == UserPropertyType.user_properties)
                 {
-                    url = AccountServerURL + "/" + GetPropertyKey(model) + "?account_id=" + AccountId + "&name=" + key;
+                    url = AccountServerURL + "/" + GetPropertyKey(model) + "?account_id=" + Uri.EscapeDataString(AccountId) + "&name=" + Uri.EscapeDataString(key);
                 }
                 else
                 {
-                    url = AccountServerURL + "/" + GetPropertyKey(model) + "?account_id=" + AccountId + "&device_id=" + DeviceId;
+                    url = AccountServerURL + "/" + GetPropertyKey(model) + "?account_id=" + Uri.EscapeDataString(AccountId) + "&device_id=" + Uri.EscapeDataString(DeviceId);
                 }
                 IAsyncResult cookie = requestDelegate.BeginInvoke(url, null, null);
 
@@ -535,7 +535,7 @@ namespace BelbeTia.AccountServer
             lock (_lock)
             {
                 AsyncMethodCallerAccountDataGET requestDelegate = new AsyncMethodCallerAccountDataGET(webServiceClient.GetData);
-                IAsyncResult cookie = requestDelegate.BeginInvoke(AccountServerURL + "/" + GetPropertyKey(model) + "?account_id=" + AccountId + "&device_id=" + DeviceId, null, null);
+                IAsyncResult cookie = requestDelegate.BeginInvoke(AccountServerURL + "/" + GetPropertyKey(model) + "?account_id=" + Uri.EscapeDataString(AccountId) + "&device_id=" + Uri.EscapeDataString(DeviceId), null, null);
 
                 AccountDataResponseGET response = new AccountDataResponseGET();
                 response.result = cookie;
@@ -557,8 +557,6 @@ namespace BelbeTia.AccountServer
         {
             string response = "";
             // For properties the output is an array of {app_id, account_id, name, value} objects.
-            // Skipped items still advance count, so "a=1;bad" gives [{...},] with a trailing
-            // comma.
             if (model == UserPropertyType.user_properties)
             {
                 response = "[";
@@ -566,21 +564,21 @@ namespace BelbeTia.AccountServer
                 int count = 0;
                 for (int i = 0; i < keyValueList.Length; i++)
                 {
-                    if (count != 0)
-                    {
-                        response = response + ",";
-                    }
                     string[] keyValue = keyValueList[i].Split(new Char[] { '=' }, 2);
                     if (keyValue.Length == 2)
                     {
+                        if (count != 0)
+                        {
+                            response = response + ",";
+                        }
                         response = response + "{";
                         response = response + "\"app_id\" : \"" + JsonEscape(appId) + "\",";
                         response = response + "\"account_id\" : \"" + JsonEscape(AccountId) + "\",";
                         response = response + "\"name\" : \"" + JsonEscape(keyValue[0]) + "\",";
                         response = response + "\"value\" : \"" + JsonEscape(keyValue[1]) + "\"";
                         response = response + "}";
+                        count++;
                     }
-                    count++;
                 }
                 response = response + "]";
                 return response;
@@ -597,6 +595,7 @@ namespace BelbeTia.AccountServer
 
                 string[] keyValueList = keyValues.Split(new Char[] { ';' });
                 int count = 0;
+                bool hasAccountId = false;
                 for (int i = 0; i < keyValueList.Length; i++)
                 {
                     string[] keyValue = keyValueList[i].Split(new Char[] { '=' }, 2);
@@ -607,17 +606,15 @@ namespace BelbeTia.AccountServer
                             jsonHead = jsonHead + ",";
                         }
                         jsonHead = jsonHead + "\"" + JsonEscape(keyValue[0]) + "\" : \"" + JsonEscape(keyValue[1]) + "\"";
+                        hasAccountId = hasAccountId || keyValue[0] == "account_id";
                         count++;
                     }
                 }
-                // Caller-supplied account_id overrides the current one. The check is a plain
-                // substring match, so any key or value containing "account_id" also stops the ids
-                // from being added.
-                if (!jsonHead.Contains("account_id"))
+                // A caller-supplied account_id key overrides the current one.
+                if (!hasAccountId)
                 {
-                    // If no pairs were valid, the object starts with a comma here, for example
-                    // "{,\"account_id\"...".
-                    jsonHead = jsonHead + ",\"account_id\" : \"" + JsonEscape(AccountId) + "\"";
+                    // The comma is left out when no pair was valid.
+                    jsonHead = jsonHead + (count != 0 ? "," : "") + "\"account_id\" : \"" + JsonEscape(AccountId) + "\"";
 					
                     if ((model != UserPropertyType.user_properties) && (model != UserPropertyType.user_accounts))
                     {
@@ -709,6 +706,14 @@ namespace BelbeTia.AccountServer
                 }
             }
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// Writes each JSON null as an empty string; string literals are copied unchanged.
+        /// </summary>
+        private static string JsonNullsToEmpty(string json)
+        {
+            return Regex.Replace(json, @"""(?:[^""\\]|\\.)*""|null", m => m.Value == "null" ? "\"\"" : m.Value);
         }
 
         /// <summary>

@@ -205,19 +205,17 @@ namespace BelbeTia.AdServer
 				if (response.result.IsCompleted)
 				{
 					try {
-						Stream data = response.requestDelegate.EndInvoke(response.result);
-						FileStream fileStream = File.Create (cachePath + response.MediaInfo.mediaId);
-				
-						int numReadBytes;
-						byte[] buffer = new byte[4096]; 
-
-						while ((numReadBytes = data.Read(buffer, 0, buffer.Length)) != 0)
+						using (Stream data = response.requestDelegate.EndInvoke(response.result))
+						using (FileStream fileStream = File.Create (cachePath + response.MediaInfo.mediaId))
 						{
-				    		fileStream.Write(buffer, 0, numReadBytes);
-						}
+							int numReadBytes;
+							byte[] buffer = new byte[4096]; 
 
-						fileStream.Close();
-						data.Close();
+							while ((numReadBytes = data.Read(buffer, 0, buffer.Length)) != 0)
+							{
+					    		fileStream.Write(buffer, 0, numReadBytes);
+							}
+						}
 					
 						inventoryToMediaMap[response.inventoryId] = response.MediaInfo.mediaId;
 						inventoryToAssignmentMap[response.inventoryId] = response.assignmentId;
