@@ -126,6 +126,7 @@ namespace GalmeVan.Server
 							File.Delete(info.FilePath);
 						}
 
+						using (webStream)
 						using (var fileStream = File.Create(info.FilePath))
 						{
 							CopyStream(webStream, fileStream);
@@ -133,9 +134,9 @@ namespace GalmeVan.Server
 
 						ProcessDownload(info);
 					}
-					catch(System.InvalidOperationException iox)
+					catch(Exception)
 					{
-
+						NotifyWithState(response.Info, FileState.Corrupted);
 					}
 					finally
 					{

@@ -133,7 +133,7 @@ namespace GalmeVan.Server
 			List<ShopActivity> returnValue = new List<ShopActivity> ();
 			foreach (TorriTroServerResponse torriTroServerResponse in torriTroServerResponseList) {
 				JSONNode responseObject = JSONNode.Parse(torriTroServerResponse.returnValue);
-				if (responseObject["shop_activities"] != null){
+				if (responseObject != null && responseObject["shop_activities"] != null){
 					foreach (JSONClass shopActivityReturn in responseObject["shop_activities"].AsArray){
 						ShopActivity shopActivity = new ShopActivity();
 						shopActivity.parseJSON(shopActivityReturn.ToString());	

@@ -125,5 +125,32 @@ namespace Game.Tests
                 Assert.Empty(Host.Errors);
             }
         }
+
+        [Fact]
+        public void FailedDownloadRaisesAssetCorruptedOnce()
+        {
+            using (var world = new GameWorld())
+            {
+                string data = Directory.CreateDirectory(Path.Combine(world.Folder, "data")).FullName;
+                foreach (string file in new[] { "seed.json", "assets.zip" })
+                    File.Copy(Path.Combine(world.Server.DataFolder, file), Path.Combine(data, file));
+                var server = GameServer.Server.Start(0, data);
+                try
+                {
+                    Host.AddSerializedLine("LorvoLor.ResourceManagerUnity.ServerURL=" + server.Url);
+                    ResourceManagerUnity.Instance.CheckForUpdates("worldcup");
+                    // After the lookup the server stops: the download finds no server.
+                    Assert.True(SpinWait.SpinUntil(() => server.Requests.Count == 1, 5000));
+                    server.Stop();
+                    Assert.True(world.StepUntil(() => world.WasRaised("AssetCorrupted")));
+                    world.Step(10);
+                    Assert.Equal(new[] { "AssetCorrupted worldcup" }, world.Raised.Where(e => e.EventName.StartsWith("Asset")).Select(e => e.EventName + " " + e.EventParameter));
+                }
+                finally
+                {
+                    server.Stop();
+                }
+            }
+        }
     }
 }

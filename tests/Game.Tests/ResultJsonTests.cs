@@ -26,7 +26,7 @@ namespace Game.Tests
             Assert.Equal("f2", back.fixtures[1].fixtureId);
         }
 
-        // Competitions and Shop write their items in a wrapping object but read the server's bare array.
+        // Competitions and Shop read the server's bare array and write the same form.
         [Fact]
         public void CompetitionsAndShopParseTheServersArrays()
         {
@@ -35,7 +35,7 @@ namespace Game.Tests
             cs.parseJSON(json);
             cs.parseJSON(json);
             Assert.Equal(new[] { "c1", "c2" }, cs.ConvertAll(c => c.competitionId));
-            cs.parseJSON(JSON.Parse(cs.toJSON())["competitions"].ToString());
+            cs.parseJSON(cs.toJSON());
             Assert.Equal(new[] { "c1", "c2" }, cs.ConvertAll(c => c.competitionId));
 
             var shop = new Shop();
@@ -43,7 +43,7 @@ namespace Game.Tests
             Assert.Equal(2, shop.Count);
             Assert.Equal(new object[] { "k1", "Ball", "gold", 50 }, new object[] { shop[0].itemKey, shop[0].name, shop[0].description, shop[0].price });
             Assert.Equal(7, shop[1].price);
-            shop.parseJSON(JSON.Parse(shop.toJSON())["shopItems"].ToString());
+            shop.parseJSON(shop.toJSON());
             Assert.Equal(new object[] { "k1", "k2" }, shop.ConvertAll(i => (object)i.itemKey));
         }
 

@@ -30,12 +30,12 @@ namespace GalmeVan.Server.Results
 
         public string toJSON()
         {
-            JSONClass result = new JSONClass();
+            // A bare JSON array, the form the server sends and parseJSON reads.
+            JSONArray result = new JSONArray();
             foreach (var elt in this)
             {
-                // Index -1 appends to the array. An empty list never creates the "competitions"
-                // key.
-                result["competitions"][-1] = JSON.Parse(elt.toJSON());
+                // Index -1 appends to the array.
+                result[-1] = JSON.Parse(elt.toJSON());
                 
             }
             return result.ToJSON(1);

@@ -17,17 +17,15 @@ namespace GalmeVan.Server.Results
         public const string ID_SHOP_ONLINE = "shop_online";
         
 	    /// <summary>
-	    /// Serialises to a JSON object.
+	    /// Serialises to a bare JSON array, the form the server sends and parseJSON reads.
 	    /// </summary>
-	    /// <returns>The JSON object as a string.</returns>
+	    /// <returns>The JSON array as a string.</returns>
         public string toJSON()
         {
-            // The output wraps the items in a "shopItems" array inside an object, but parseJSON
-            // reads a bare top-level array, so the two forms do not round-trip.
-            JSONClass root = new JSONClass();
+            JSONArray root = new JSONArray();
             foreach (ShopItem i in this)
             {
-                root["shopItems"][-1] = JSON.Parse(i.toJSON());
+                root[-1] = JSON.Parse(i.toJSON());
             }       
             return root.ToJSON(1);
         }
