@@ -1,5 +1,6 @@
 using UnityEngine;
 using CalteTro.EventSystem;
+using System.Globalization;
 
 public class CameraPath : MonoBehaviour {
     public float Speed = 1f;
@@ -53,11 +54,10 @@ public class CameraPath : MonoBehaviour {
         switch(e.EventName)
         {
             case "SetCameraSpeed":
-                // This skips the parent-scale factor that SetSpeed and "SetCameraBrake" apply.
-                Speed = float.Parse(e.EventParameter);
+                Speed = float.Parse(e.EventParameter, CultureInfo.InvariantCulture) * transform.parent.lossyScale.z;
                 break;
             case "SetCameraBrake":
-                Brake = float.Parse(e.EventParameter)* transform.parent.lossyScale.z;
+                Brake = float.Parse(e.EventParameter, CultureInfo.InvariantCulture)* transform.parent.lossyScale.z;
                 break;
             case "SetCameraMode":
                 // Only value 0 (Linear) is defined; _mode is never read.
@@ -146,8 +146,10 @@ public class CameraPath : MonoBehaviour {
                 _translation = follow.transform.position;
                 _rotation = Quaternion.LookRotation(_translation - _currView.transform.position, Vector3.up);
             }
-            // Both sides are interpolated from the start view, with _pos in 0..1 as progress.
-            _mainCamera.transform.position = Vector3.Slerp(_currView.transform.position, _translation, _pos);
+            // Both sides are interpolated from the start view, with _pos in 0..1 as progress. After a
+            // move's end (and at Start) the start view is the camera itself, so each frame blends on
+            // from where it is: a follow keeps up with the ball and a braked move still arrives.
+            _mainCamera.transform.position = Vector3.Lerp(_currView.transform.position, _translation, _pos);
             _mainCamera.transform.rotation = Quaternion.Slerp(_currView.transform.rotation, _rotation, _pos);
         }
 	}
