@@ -99,8 +99,8 @@ public class Goal : MonoBehaviour {
                         if ((Mathf.Abs(intersect.x - topLeft.x) < _postRadius) || (Mathf.Abs(intersect.x - bottomRight.x) < _postRadius)) {
 
                             Debug.Log("Goal : Hit vertical post!");
-                            // For either deflection, message stays empty, so the Goal event below
-                            // carries an empty parameter.
+                            // For either deflection, message stays empty, so no Goal event is
+                            // raised below.
                             Events.instance.Raise(new GameEvent(GameEvents.DeflectBall, Utilities.FormatVector(new Vector3(1, 1, -1))));
                         }
                         // Hits crossbar?!
@@ -156,7 +156,8 @@ public class Goal : MonoBehaviour {
                             message += string.Format(";{0} {1} {2}", intersect.x, intersect.y, intersect.z);
                         }
 
-                        collision = true;
+                        collision = message.Length > 0;
+                        _isTriggerFired = true;
                     }
                 }
 
