@@ -21,7 +21,7 @@ public class GUICoinMovement : MonoBehaviour {
 		initialVelocity.x = (targetPos.x - initialPos.x) / impactTime;
 		// Offsetting by half of gravity (4.905) makes the arc land exactly on the target at
 		// impactTime, since the fall term subtracts 4.905 at t = 1.
-		initialVelocity.y = (targetPos.y - initialPos.y - 4.905f) / impactTime;
+		initialVelocity.y = (targetPos.y - initialPos.y + 4.905f) / impactTime;
 	}
 	
 	// Update is called once per frame

@@ -25,7 +25,7 @@ public class Swipe : MonoBehaviour
     private int _trackingSamples;
     /// <summary>
     /// Divisor used for the step positions and the trigger points. It is set to _trackingSamples in
-    /// Reset and is 0 until then, so OnTouchMoved would divide by zero before the first Reset.
+    /// Start and in Reset.
     /// </summary>
     private int _optimalTrackingSamples;
     
@@ -60,6 +60,7 @@ public class Swipe : MonoBehaviour
     private void Start()
     {
         _trackingSamples = TrackingSamples;
+        _optimalTrackingSamples = _trackingSamples;
         _trackingThreshold = TrackingThreshold;
         _trackingSensitivity = TrackingSensitivity;
         _trackingTiming = TrackingTiming;
@@ -102,6 +103,7 @@ public class Swipe : MonoBehaviour
                     OnTouchStationary(mousePosition);
                     break;
                 case TouchPhase.Ended:
+                case TouchPhase.Canceled:
                     OnTouchEnd(mousePosition);
                     break;
 

@@ -305,6 +305,7 @@ public class SwipeEx : MonoBehaviour
                 break;
                 
                 case TouchPhase.Ended:
+                case TouchPhase.Canceled:
                 {
                     OnTouchEnd(position);
                 }
