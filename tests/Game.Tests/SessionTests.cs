@@ -187,15 +187,16 @@ namespace Game.Tests
                 var seen = new List<string>();
                 foreach (var pan in new[] { "0", "-0.0477", "-0.0874", "bar", "0" })
                 {
+                    string hit = pan == "-0.0874" || pan == "bar" ? "DeflectBall" : "Goal";
                     s.Goal.transform.position = new Vector3(0, pan == "bar" ? 36.4f : 15, 40);
-                    s.Shoot((pan == "bar" ? "0" : pan) + " 0.5 0.5", "Goal");
+                    s.Shoot((pan == "bar" ? "0" : pan) + " 0.5 0.5", hit);
                     var clock = System.Diagnostics.Stopwatch.StartNew();
-                    seen.Add(string.Join(" ", new[] { s.Last("Goal").Split(';')[0], s.Text("MyScore") }.Concat(new[] { p.Panel, p.Score, p.Accumulator }.Select(go => go.GetComponent<SpriteRenderer>().sprite?.name))));
+                    seen.Add(string.Join(" ", new[] { s.Last(hit).Split(';')[0], s.Text("MyScore") }.Concat(new[] { p.Panel, p.Score, p.Accumulator }.Select(go => go.GetComponent<SpriteRenderer>().sprite?.name))));
                     s.Until("ShotEnd", seen.Count);
-                    Assert.True(clock.ElapsedMilliseconds >= 150);
+                    Assert.True(hit == "DeflectBall" || clock.ElapsedMilliseconds >= 150);
                 }
-                Assert.Equal(new[] { "high_scoreX1 500 HighScorePanel 500_Score ", "low_scoreX2 700 LowScorePanel 100_Score x2", " 700   ", " 700   ", "high_scoreX1 1,200 HighScorePanel 500_Score " }, seen);
-                Assert.Equal(2, s.Count("DeflectBall"));
+                Assert.Equal(new[] { "high_scoreX1 500 HighScorePanel 500_Score ", "low_scoreX2 700 LowScorePanel 100_Score x2", "1 1 -1 700   ", "1 1 -1 700   ", "high_scoreX1 1,200 HighScorePanel 500_Score " }, seen);
+                Assert.Equal("2 3", s.Count("DeflectBall") + " " + s.Count("Goal"));
                 Assert.Equal("Scored Scored Missed Missed Scored", string.Join(" ", s.W.Raised.Where(e => e.EventName == "Scored" || e.EventName == "Missed").Select(e => e.EventName)));
                 s.Until("AddCoins", 3);
                 Assert.Equal(coins + 6, AccountManagerUnity.Instance.Coins);
@@ -298,6 +299,48 @@ namespace Game.Tests
                 Host.SetMouse(500, 800, true);
                 world.Step();
                 Assert.True(float.Parse(world.Raised.Last().EventParameter) < -0.9f);
+                Assert.Empty(Host.Errors);
+            }
+        }
+
+        [Fact]
+        public void APressOnTheFrameSwipeTurnsOnStillSwipesAShot()
+        {
+            using (var world = new GameWorld())
+            {
+                new GameObject("Swipe").AddComponent<Swipe>();
+                world.Step();
+                world.Raise("SwipeOn");
+                Drag(100, 30, 12);
+                Assert.Equal(1, world.Raised.Count(e => e.EventName == "TakeShot"));
+                Assert.Empty(Host.Errors);
+            }
+        }
+
+        [Fact]
+        public void ACameraMoveGoesStraightAtTheSpeedItsEventGivesUnderACommaCulture()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            using (var world = new GameWorld())
+            {
+                var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+                new GameObject("CameraRig").AddComponent<CameraPath>().transform.SetParent(new GameObject("Stadium").transform);
+                new GameObject("From") { tag = "From" }.transform.position = new Vector3(0, 0, -10);
+                new GameObject("To") { tag = "To" }.transform.position = new Vector3(10, 0, 0);
+                world.Step();
+                try
+                {
+                    System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                    world.Raise("SwitchCamera", "From");
+                    world.Raise("SetCameraSpeed", "0.25");
+                    world.Raise("MoveCamera", "To");
+                    world.Step(2, 1f);
+                }
+                finally
+                {
+                    System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                }
+                Near(camera.transform.position, new Vector3(5, 0, -5));
                 Assert.Empty(Host.Errors);
             }
         }
