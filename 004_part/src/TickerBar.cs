@@ -70,6 +70,7 @@ public class TickerBar : ScrollRect {
 			GameObject.Destroy(item.gameObject);
 		}
 		prefabItems.Clear();
+		itemTypeStart = itemTypeEnd = 0;
 		if(TorriTroManagerUnity.Instance.News != null) {
 			foreach(INewsItem newsItem in TorriTroManagerUnity.Instance.News) {
 				RectTransform rt = CreateNewsPrefab(newsItem);

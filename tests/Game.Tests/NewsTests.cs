@@ -40,5 +40,31 @@ namespace Game.Tests
 				FBHost.SetUser(null, null, null);
 			}
 		}
+
+		[Fact]
+		public void TheTickerGoesOnAfterTheNewsWasBrieflyEmpty()
+		{
+			using (var world = new GameWorld())
+			{
+				world.Start();
+				var content = new GameObject("Content").AddComponent<HorizontalLayoutGroup>().transform;
+				var ticker = new GameObject("Ticker").AddComponent<TickerBar>();
+				content.SetParent(ticker.transform, false);
+				ticker.content = (RectTransform)content;
+				((RectTransform)ticker.transform).sizeDelta = new Vector2(720, 60);
+				Assert.True(world.StepUntil(() => content.childCount >= 2));
+				var news = TorriTroManagerUnity.Instance.News;
+				var items = news.ToList();
+				news.Clear();
+				// A new flags bundle redraws the ticker's items while it has none.
+				world.Raise("DynamicResourceChanged", "flags_rugbykick");
+				world.Step(2);
+				news.AddRange(items);
+				world.Raise("RefreshNews");
+				world.Step(3);
+				Assert.Empty(Host.Errors);
+				Assert.Contains(content.Cast<Transform>(), t => t.gameObject.activeSelf);
+			}
+		}
 	}
 }
