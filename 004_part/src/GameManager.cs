@@ -147,9 +147,8 @@ public class GameManager : MonoBehaviour {
 			_sceneLoaded = false;
 			ChangeState();
 		}
-		// GetKey is true on every frame the key is held, so Back can be raised on several frames
-		// in a row.
-		if (Input.GetKey(KeyCode.Escape)) {
+		// GetKeyDown is true only on the frame the key is pressed, so holding it raises Back once.
+		if (Input.GetKeyDown(KeyCode.Escape)) {
 			Events.instance.Raise(new GameEvent("Back"));
 		}
 
@@ -1315,7 +1314,7 @@ public class GameManager : MonoBehaviour {
 	}
 
 	private void OnResolutionChange(Vector2 resolution) {
-		resolution = new Vector2 (Screen.width, Screen.height);
+		GameManager.resolution = new Vector2 (Screen.width, Screen.height);
 	}
 
 	

@@ -49,6 +49,7 @@ namespace UnityEngine
 		internal static readonly bool[] held = new bool[3];
 		static readonly bool[] before = new bool[3], down = new bool[3], up = new bool[3];
 		internal static readonly HashSet<KeyCode> keys = new HashSet<KeyCode>();
+		static readonly HashSet<KeyCode> keysBefore = new HashSet<KeyCode>(), keysDown = new HashSet<KeyCode>();
 
 		public static Vector3 mousePosition { get; internal set; }
 		public static Touch[] touches { get; } = new Touch[0];
@@ -57,7 +58,7 @@ namespace UnityEngine
 
 		public static bool GetMouseButtonDown(int button) { return down[button]; }
 		public static bool GetMouseButtonUp(int button) { return up[button]; }
-		public static bool GetKey(KeyCode key) { return keys.Contains(key); }
+		public static bool GetKeyDown(KeyCode key) { return keysDown.Contains(key); }
 
 		internal static void BeginFrame()
 		{
@@ -67,12 +68,14 @@ namespace UnityEngine
 				up[b] = !held[b] && before[b];
 				before[b] = held[b];
 			}
+			keysDown.Clear(); keysDown.UnionWith(keys); keysDown.ExceptWith(keysBefore);
+			keysBefore.Clear(); keysBefore.UnionWith(keys);
 		}
 
 		internal static void Reset()
 		{
 			Array.Clear(held, 0, 3); Array.Clear(before, 0, 3); Array.Clear(down, 0, 3); Array.Clear(up, 0, 3);
-			keys.Clear();
+			keys.Clear(); keysBefore.Clear(); keysDown.Clear();
 			mousePosition = Vector3.zero;
 		}
 	}

@@ -88,6 +88,22 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void HoldingTheBackKeyInAGameOpensOnePauseDialogue()
+		{
+			using (var world = new GameWorld())
+			{
+				world.Start("Game");
+				world.Step(2);
+				Host.SetKey(KeyCode.Escape, true);
+				world.Step(3);
+				Host.SetKey(KeyCode.Escape, false);
+				world.Step();
+				Assert.Single(Canvas.Cast<Transform>(), t => t.name.StartsWith("PauseDialogue"));
+				Assert.Empty(Host.Errors);
+			}
+		}
+
+		[Fact]
 		public void OptionsOpenTheirDialoguesAndCloseDialogueClosesThemAll()
 		{
 			using (var world = Started())
