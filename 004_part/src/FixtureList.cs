@@ -64,11 +64,12 @@ public class FixtureList : MonoBehaviour
 		while (_updating) {
 			yield return null;
 		}
-		// Throws if the selected competition has not been loaded into Competitions yet.
-		Competition competition = TorriTroManagerUnity.Instance.Competitions [TorriTroManagerUnity.Instance.SelectedCompetition];
-		
 		_updating = true;
 		try {
+			// Throws if the selected competition has not been loaded into Competitions yet; the
+			// finally block still ends the rebuild and hides the loading dialog.
+			Competition competition = TorriTroManagerUnity.Instance.Competitions [TorriTroManagerUnity.Instance.SelectedCompetition];
+			
 			// Sort fixtures by start date
 			List<Fixture> fixturesList = competition.fixtures.OrderBy (o => o.startDate).ToList ();
 			FixtureInfo[] fixtureInfos = GetComponentsInChildren<FixtureInfo> (true);

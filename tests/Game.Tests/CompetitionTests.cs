@@ -171,6 +171,21 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void AStoredCompetitionThatIsNotLoadedStillHidesTheLoadingDialog()
+		{
+			using (var world = new GameWorld())
+			{
+				RegistryManagerUnity.Instance.SetLocalProperty("competitions", "selectedCompetition", "sevens");
+				world.Start("TeamSelect");
+				new GameObject("Fixtures").AddComponent<FixtureList>().gameObject.AddComponent<HorizontalScrollSnap>();
+				world.Step();
+				Assert.NotNull(GameObject.FindWithTag("LoadingDialog"));
+				world.Step(60);
+				Assert.Null(GameObject.FindWithTag("LoadingDialog"));
+			}
+		}
+
+		[Fact]
 		public void FixtureHeaderShowsTheSelectedFixtureRefreshedAndHidesInPractice()
 		{
 			using (var world = new GameWorld())
