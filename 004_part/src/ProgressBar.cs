@@ -29,9 +29,10 @@ public class ProgressBar : MonoBehaviour
 			rt.localPosition = new Vector2(_defaultX - (1f - _progress) * (_defaultWidth / 4f), rt.localPosition.y);	
 
 			_lastProgress = _progress;
-			Progress.text = _progressStr;
-			Message.text = _message;
 		}
+		// The texts follow every event, also one that leaves the progress as it was.
+		Progress.text = _progressStr;
+		Message.text = _message;
 	}
 
 	private void Start()
@@ -41,6 +42,11 @@ public class ProgressBar : MonoBehaviour
 		var rt = Bar.GetComponent<RectTransform>();
 		_defaultWidth = rt.sizeDelta.x;
 		_defaultX = rt.localPosition.x;
+	}
+
+	private void OnDestroy()
+	{
+		Events.instance.RemoveListener<GameEvent>(OnGameEvent);
 	}
 
 	private void Update()

@@ -116,6 +116,11 @@ namespace Game.Tests
                 world.Raise("UnpackProgress", "Rugby Kick,Flags,3,4");
                 world.Step();
                 Assert.Equal(new[] { "Importing asset:\n> Flags", "3/4" }, new[] { bar.Message.text, bar.Progress.text });
+                world.Raise("UnpackProgress", "Rugby Kick,Flags,4,4");
+                world.Step();
+                world.Raise("UnpackCompleted", "Rugby Kick,Flags,4,4");
+                world.Step();
+                Assert.Equal("Package ready.", bar.Message.text);
                 world.Raise("AssetReady", "flags_rugbykick");
                 world.Step();
                 Assert.Null(GameObject.Find("ProgressBarDialog"));
