@@ -87,9 +87,10 @@ public class CompetitionInfo : MonoBehaviour {
 			Image image = competitionLogo.GetComponent<Image>();
 			image.sprite = ResourceManagerUnity.Instance.Load<Sprite>(competition.competitionId, "Competition", "logo", "logo");
 			if (image.sprite == null) {
-				// A missing logo is hidden; the colour is not reset to white when a logo later
-				// loads.
+				// A missing logo is hidden; a logo that loads later shows it again.
 				image.color = Color.clear;
+			} else {
+				image.color = Color.white;
 			}
 		}
 

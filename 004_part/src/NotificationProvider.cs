@@ -68,6 +68,10 @@ public class NotificationProvider : MonoBehaviour, INotificationProvider {
         SA_Singleton<GoogleCloudMessageService>.Instance.RgisterDevice();        
     }
 
+    void OnDestroy() {
+        GoogleCloudMessageService.ActionCMDRegistrationResult -= Android_OnRegistrationResult;
+    }
+
     private void Android_OnRegistrationResult(GP_GCM_RegistrationResult result) {
 
         if (result.isSuccess) {

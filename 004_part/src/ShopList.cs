@@ -125,6 +125,11 @@ public class ShopList : MonoBehaviour
 		    // Suspends until the server call finishes, so the offers below are read after the call
 		    // has completed.
 		    yield return rpc.StartRpcCall();
+            // The in-game tab was chosen while the call ran: its cards stay alone in the grid.
+            if (state != TState.REAL_LIFE)
+            {
+                yield break;
+            }
             
             // The "as" cast gives null when the call returned nothing or returned another type. In
             // that case no offer cards are built and only the balance is refreshed.
@@ -292,8 +297,8 @@ public class ShopList : MonoBehaviour
         // Update state
         state = TState.IN_GAME;
         
-        // Every tab click starts a new coroutine without stopping any that is running. Rapid
-        // clicks can make several rebuilds overlap and add duplicate cards.
+        // Every tab click starts a new coroutine without stopping any that is running; a real-life
+        // rebuild adds no offers once this tab has been chosen during its server call.
         StartCoroutine(UpdateShop());
     }
     

@@ -15,6 +15,11 @@ public class WindMeter2D : MonoBehaviour
 		Events.instance.AddListener<GameEvent> (OnGameEvent);
 	}
 
+	void OnDestroy ()
+	{
+		Events.instance.RemoveListener<GameEvent> (OnGameEvent);
+	}
+
 	private void OnGameEvent (GameEvent e)
 	{
 		switch (e.EventName) {
