@@ -309,13 +309,13 @@ namespace GalmeVan.Server
 			searchJson ["appId"] = AppId;
 
 			if (competitionId != null)
-				searchJson ["competitionId"] = (JSONNode)competitionId;
+				searchJson ["competitionId"] = competitionId;
 
 			if (fixtureId != null)
-				searchJson ["fixtureId"] = (JSONNode)fixtureId;
+				searchJson ["fixtureId"] = fixtureId;
 
 			if (AccountId != null)
-				searchJson ["accountId"] = (JSONNode)AccountId;
+				searchJson ["accountId"] = AccountId;
 
 			IAsyncResult result = operationDelegate.BeginInvoke(URLPath + "/news/search", searchJson.ToJSON(1), null, null);
 
