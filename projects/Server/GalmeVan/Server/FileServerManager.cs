@@ -356,7 +356,7 @@ namespace GalmeVan.Server
 
 							if (dname.Length > 0)
 							{
-								System.IO.Directory.CreateDirectory(dname);
+								Directory.CreateDirectory(dname);
 							}
 
 							using (Stream s = zip.GetInputStream(entry))
