@@ -91,10 +91,10 @@ namespace GalmeVan.Server
 						
 						if (data != null && data.Length > 0)
 						{
-							JSONNode responce = JSON.Parse(data);
-							if (responce != null && responce["status"].AsInt == 1)
+							JSONNode responseJson = JSON.Parse(data);
+							if (responseJson != null && responseJson["status"].AsInt == 1)
 							{
-								JSONClass resultData = responce["data"] as JSONClass;
+								JSONClass resultData = responseJson["data"] as JSONClass;
 								response.AppId 		= resultData["app_id"].Value;
 								response.AppName 	= resultData["app_name"].Value;
 								response.AssetId 	= resultData["asset_id"].Value;
