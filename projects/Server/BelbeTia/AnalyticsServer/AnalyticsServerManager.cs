@@ -52,17 +52,17 @@ namespace BelbeTia.AnalyticsServer
 		private void MeasureAdExposure(float timeSinceLastMeasurement, IMeasuredAd measuredAd){
 			
 			
-			if(measuredAd.IsVisible == true && measuredAd.PreviouslyVisible == false){ //ad came into view
+			if(measuredAd.IsVisible && !measuredAd.PreviouslyVisible){ //ad came into view
 				measuredAd.PreviouslyVisible = true;
 
-			}else if((measuredAd.IsVisible == true && measuredAd.ContentUpdated == true)||(measuredAd.IsVisible == false && measuredAd.PreviouslyVisible==true)){ //ad went out of view or content updated and ad still on screen
+			}else if((measuredAd.IsVisible && measuredAd.ContentUpdated)||(!measuredAd.IsVisible && measuredAd.PreviouslyVisible)){ //ad went out of view or content updated and ad still on screen
 				measuredAd.ExposureTime+=timeSinceLastMeasurement;
 				SendMeasurementToServer(measuredAd);
 	
 				measuredAd.ExposureTime=0;
 				measuredAd.PreviouslyVisible = false;
 				
-			}else if(measuredAd.IsVisible == true && measuredAd.PreviouslyVisible == true){ //ad static on screen
+			}else if(measuredAd.IsVisible && measuredAd.PreviouslyVisible){ //ad static on screen
 				measuredAd.PreviouslyVisible = true;
 				measuredAd.ExposureTime+=timeSinceLastMeasurement;
 
@@ -141,7 +141,7 @@ namespace BelbeTia.AnalyticsServer
 		 * */
 		public void UnRegisterMeasuredAd(IMeasuredAd adObject){
 			//send measurement to server if not already send
-			if(adObject.PreviouslyVisible == true && adObject.AssignmentId!=null){ //only send measurment if we have an assignment (remote ads)
+			if(adObject.PreviouslyVisible && adObject.AssignmentId!=null){ //only send measurment if we have an assignment (remote ads)
 				SendMeasurementToServer(adObject);
 			}
 			measuredAds.Remove(adObject);
