@@ -791,7 +791,7 @@ namespace BelbeTia.AccountServer
                     // method returns "".
                     foreach(JSONClass attributes in attributesArray)
                     {
-                        if (keyValue == true)
+                        if (keyValue)
                         {
                             bool foundKey = false;
                             foreach (KeyValuePair<string, JSONNode> row in attributes)
