@@ -964,8 +964,7 @@ namespace BelbeTia.AccountServer
         
         protected string ReadDeviceId()
         {
-            string response = ReadLocalData(UserPropertyType.user_devices, "device_id");
-            return response;
+            return ReadLocalData(UserPropertyType.user_devices, "device_id");
         }
         protected void WriteAccountId(string id)
         {
