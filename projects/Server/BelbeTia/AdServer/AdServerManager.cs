@@ -316,8 +316,7 @@ namespace BelbeTia.AdServer
 				return null;
 			
 			if ( MediaFileExists ( inventoryToMediaMap [ inventoryId ] ) ) {
-		        byte[] assetData = File.ReadAllBytes(cachePath + inventoryToMediaMap[inventoryId]);
-		        return assetData;
+		        return File.ReadAllBytes(cachePath + inventoryToMediaMap[inventoryId]);
 			}
 			else {
 				//Remove references to a media asset that has been removed from disk
