@@ -198,7 +198,7 @@ namespace BelbeTia.AccountServer
                             doneList.Add(asyncResult);
                         }
                     }
-                    catch (System.InvalidOperationException)
+                    catch (InvalidOperationException)
                     {   // Should not reach here but to safeguard the app
                         doneList.Add(asyncResult);
                     }
@@ -236,7 +236,7 @@ namespace BelbeTia.AccountServer
                         }
                         doneList.Add(asyncResult);
                     }
-                    catch (System.InvalidOperationException)
+                    catch (InvalidOperationException)
                     {   // Should not reach here but to safeguard the app
                         doneList.Add(asyncResult);
                     }
@@ -269,7 +269,7 @@ namespace BelbeTia.AccountServer
                             postDataResults.Add(asyncResult); // Store response for processing
                         }
                     }
-					catch (System.InvalidOperationException)
+					catch (InvalidOperationException)
                     {   // Should not reach here but to safeguard the app
                         // The same request may be added twice; RemoveAll with Contains handles
                         // duplicates without trouble.
@@ -322,7 +322,7 @@ namespace BelbeTia.AccountServer
                             coinsDataResults.Add(asyncResult); // Store response for processing
                         }
                     }
-                    catch (System.InvalidOperationException)
+                    catch (InvalidOperationException)
                     {   // Should not reach here but to safeguard the app
                         doneList.Add(asyncResult);
                     }
