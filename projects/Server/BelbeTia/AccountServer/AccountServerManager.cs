@@ -874,13 +874,13 @@ namespace BelbeTia.AccountServer
         {
             lock (_lock)
             {
-                string AccountId = ReadAccountId();
-                if (AccountId == "")
+                string accountId = ReadAccountId();
+                if (accountId == "")
                 {
-                    AccountId = "";
-                    WriteAccountId(AccountId);
+                    accountId = "";
+                    WriteAccountId(accountId);
                 }
-                return AccountId;
+                return accountId;
             }
         }
         #endregion
