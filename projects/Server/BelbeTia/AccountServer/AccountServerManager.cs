@@ -944,15 +944,15 @@ namespace BelbeTia.AccountServer
         {
             string deviceId = DeviceId;
             // Delete all local registry values before storing the actual deviceId as accountId again
-            string section = GetPropertyKey(UserPropertyType.user_accounts);
-            _registry.DeleteLocalSection(section);
-            string section2 = GetPropertyKey(UserPropertyType.user_properties);
-            _registry.DeleteLocalSection(section2);
+            string accountsSection = GetPropertyKey(UserPropertyType.user_accounts);
+            _registry.DeleteLocalSection(accountsSection);
+            string propertiesSection = GetPropertyKey(UserPropertyType.user_properties);
+            _registry.DeleteLocalSection(propertiesSection);
 
-            string section3 = GetPropertyKey(UserPropertyType.user_devices);
+            string devicesSection = GetPropertyKey(UserPropertyType.user_devices);
             // This writes account_id into the devices section. ReadAccountId reads it from the
             // accounts section, which the next line's setter fills.
-            _registry.SetLocalProperty(section3, "account_id", deviceId);
+            _registry.SetLocalProperty(devicesSection, "account_id", deviceId);
             AccountId = deviceId;
             return true;
         }
