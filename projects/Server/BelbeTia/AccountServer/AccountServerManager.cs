@@ -198,7 +198,7 @@ namespace BelbeTia.AccountServer
                             doneList.Add(asyncResult);
                         }
                     }
-                    catch (System.InvalidOperationException)
+                    catch (InvalidOperationException)
                     {   // Should not reach here but to safeguard the app
                         doneList.Add(asyncResult);
                     }
@@ -236,7 +236,7 @@ namespace BelbeTia.AccountServer
                         }
                         doneList.Add(asyncResult);
                     }
-                    catch (System.InvalidOperationException)
+                    catch (InvalidOperationException)
                     {   // Should not reach here but to safeguard the app
                         doneList.Add(asyncResult);
                     }
@@ -269,7 +269,7 @@ namespace BelbeTia.AccountServer
                             postDataResults.Add(asyncResult); // Store response for processing
                         }
                     }
-					catch (System.InvalidOperationException)
+					catch (InvalidOperationException)
                     {   // Should not reach here but to safeguard the app
                         // The same request may be added twice; RemoveAll with Contains handles
                         // duplicates without trouble.
@@ -322,7 +322,7 @@ namespace BelbeTia.AccountServer
                             coinsDataResults.Add(asyncResult); // Store response for processing
                         }
                     }
-                    catch (System.InvalidOperationException)
+                    catch (InvalidOperationException)
                     {   // Should not reach here but to safeguard the app
                         doneList.Add(asyncResult);
                     }
@@ -791,7 +791,7 @@ namespace BelbeTia.AccountServer
                     // method returns "".
                     foreach(JSONClass attributes in attributesArray)
                     {
-                        if (keyValue == true)
+                        if (keyValue)
                         {
                             bool foundKey = false;
                             foreach (KeyValuePair<string, JSONNode> row in attributes)
@@ -874,13 +874,13 @@ namespace BelbeTia.AccountServer
         {
             lock (_lock)
             {
-                string AccountId = ReadAccountId();
-                if (AccountId == "")
+                string accountId = ReadAccountId();
+                if (accountId == "")
                 {
-                    AccountId = "";
-                    WriteAccountId(AccountId);
+                    accountId = "";
+                    WriteAccountId(accountId);
                 }
-                return AccountId;
+                return accountId;
             }
         }
         #endregion
@@ -944,15 +944,15 @@ namespace BelbeTia.AccountServer
         {
             string deviceId = DeviceId;
             // Delete all local registry values before storing the actual deviceId as accountId again
-            string section = GetPropertyKey(UserPropertyType.user_accounts);
-            _registry.DeleteLocalSection(section);
-            string section2 = GetPropertyKey(UserPropertyType.user_properties);
-            _registry.DeleteLocalSection(section2);
+            string accountsSection = GetPropertyKey(UserPropertyType.user_accounts);
+            _registry.DeleteLocalSection(accountsSection);
+            string propertiesSection = GetPropertyKey(UserPropertyType.user_properties);
+            _registry.DeleteLocalSection(propertiesSection);
 
-            string section3 = GetPropertyKey(UserPropertyType.user_devices);
+            string devicesSection = GetPropertyKey(UserPropertyType.user_devices);
             // This writes account_id into the devices section. ReadAccountId reads it from the
             // accounts section, which the next line's setter fills.
-            _registry.SetLocalProperty(section3, "account_id", deviceId);
+            _registry.SetLocalProperty(devicesSection, "account_id", deviceId);
             AccountId = deviceId;
             return true;
         }
@@ -964,8 +964,7 @@ namespace BelbeTia.AccountServer
         
         protected string ReadDeviceId()
         {
-            string response = ReadLocalData(UserPropertyType.user_devices, "device_id");
-            return response;
+            return ReadLocalData(UserPropertyType.user_devices, "device_id");
         }
         protected void WriteAccountId(string id)
         {
