@@ -14,13 +14,13 @@ using GalmeVan.Server.Results;
 public class TickerBar : ScrollRect {
 	public bool includeCompetition = false;
 	public bool includeFixture = false;
-	private RectTransform _t;
-	protected RectTransform t {
+	private RectTransform _rectTransform;
+	protected RectTransform rectTransform {
 		get {
-			if(_t == null) {
-				_t = GetComponent<RectTransform>();
+			if(_rectTransform == null) {
+				_rectTransform = GetComponent<RectTransform>();
 			}
-			return _t;
+			return _rectTransform;
 		}
 	}
 	/// <summary>
@@ -119,9 +119,9 @@ public class TickerBar : ScrollRect {
 	{
 		if (!Application.isPlaying || !init) return;
 		// The content's right edge has come inside the viewport, so the next item is appended.
-		if (GetDimension (content.sizeDelta) - GetDimension (content.localPosition) * OneOrMinusOne () < GetDimension (t.sizeDelta) && prefabItems.Count > 0) {
+		if (GetDimension (content.sizeDelta) - GetDimension (content.localPosition) * OneOrMinusOne () < GetDimension (rectTransform.sizeDelta) && prefabItems.Count > 0) {
 			NewItemAtEnd ();
-		} else if (GetDimension (content.localPosition) * OneOrMinusOne () < GetDimension (t.sizeDelta) * 0.5f && prefabItems.Count > 0) {
+		} else if (GetDimension (content.localPosition) * OneOrMinusOne () < GetDimension (rectTransform.sizeDelta) * 0.5f && prefabItems.Count > 0) {
 			NewItemAtStart ();
 		} else {
 			// Only trims when nothing was added this frame, so spawning and trimming never happen
@@ -130,12 +130,12 @@ public class TickerBar : ScrollRect {
 				if(!item.gameObject.activeSelf) continue;
 				// The item has scrolled fully past the left edge; removing it shifts later items
 				// left, and the content moves right by the same amount to keep the view still.
-				if (GetPos (item) > GetDimension (t.sizeDelta)) {
+				if (GetPos (item) > GetDimension (rectTransform.sizeDelta)) {
 					Destroy(item.gameObject);
 					content.localPosition -= (Vector3) GetVector (GetSize (item));
 					dragOffset -= GetVector (GetSize (item));
 					Add (ref itemTypeStart);
-				} else if (GetPos(item) < -(GetDimension(t.sizeDelta) + GetSize(item))) {
+				} else if (GetPos(item) < -(GetDimension(rectTransform.sizeDelta) + GetSize(item))) {
 					Destroy(item.gameObject);
 					Subtract(ref itemTypeEnd);
 				} else if (forceResourceUpdate) {
