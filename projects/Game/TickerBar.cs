@@ -85,9 +85,9 @@ public class TickerBar : ScrollRect {
 		if (newsItem.GetNewsItemType () == NewsItemType.score) {
 			ScoreNewsItem scoreItem = newsItem as ScoreNewsItem;
 			GameObject go = (GameObject) Object.Instantiate(Resources.Load("prefabs/ScoreNews"));
-			GameObject pn = go.transform.FindChild("PlayerName").gameObject;
-			if(pn) {
-				Text txt = pn.GetComponent<Text>();
+			GameObject playerName = go.transform.FindChild("PlayerName").gameObject;
+			if(playerName) {
+				Text txt = playerName.GetComponent<Text>();
 				txt.text = scoreItem.playerName;
 			}
 			GameObject score = go.transform.FindChild("Score").gameObject;
