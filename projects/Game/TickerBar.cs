@@ -173,7 +173,7 @@ public class TickerBar : ScrollRect {
 	RectTransform InstantiateNextItem(int itemType) {
 		// Returns null with no templates; callers only call this when prefabItems is not empty.
 		if(prefabItems.Count == 0) return null;
-		RectTransform item = Instantiate (prefabItems [itemType]) as RectTransform;
+		RectTransform item = Instantiate (prefabItems [itemType]);
 		item.name = prefabItems [itemType].name;
 		item.transform.SetParent (content.transform, false);
 		item.gameObject.SetActive (true);
