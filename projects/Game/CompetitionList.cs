@@ -47,7 +47,7 @@ public class CompetitionList : MonoBehaviour {
 		}
 		_updating = true;
 		bool reloadScreens = true;
-		var snapScript = gameObject.GetComponent<HorizontalScrollSnap>() as HorizontalScrollSnap;
+		var snapScript = gameObject.GetComponent<HorizontalScrollSnap>();
         var currentCompetitionInfo = GetComponentsInChildren<CompetitionInfo>();
         foreach (var competitionInfo in currentCompetitionInfo) {
             // Destroy takes effect at frame end, so old cards still exist while the new ones are
@@ -58,10 +58,10 @@ public class CompetitionList : MonoBehaviour {
         var competitions = new List<Competition>(TorriTroManagerUnity.Instance.Competitions);
         competitions = competitions.OrderBy((Competition o) => { return o.startDate; }).ToList();
 		foreach (var competition in competitions) {
-			var compInfo = ((GameObject)Instantiate(competitionInfoPrefab.gameObject));
+			var compInfo = Instantiate(competitionInfoPrefab.gameObject);
 			compInfo.transform.SetParent(transform, false);
 
-			var script = compInfo.GetComponent<CompetitionInfo>() as CompetitionInfo;
+			var script = compInfo.GetComponent<CompetitionInfo>();
 			script.Reload(competition);
 
 			// Add movable controller screen
