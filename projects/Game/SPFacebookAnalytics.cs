@@ -29,13 +29,13 @@ public static class SPFacebookAnalytics
 	public static void AddedPaymentInfo (bool IsPaymentInfoAvailable)
 	{
 		var eventParameters = new Dictionary<string, object> ();
-		int fbifpia = 0;
+		int paymentInfoFlag = 0;
 		// Flags are sent as the integers 1 or 0, not as a bool. The other flag events use the same
 		// encoding.
 		if (IsPaymentInfoAvailable) {
-			fbifpia = 1;
+			paymentInfoFlag = 1;
 		}
-		eventParameters ["fb_payment_info_available"] = fbifpia;
+		eventParameters ["fb_payment_info_available"] = paymentInfoFlag;
 		FB.AppEvents.LogEvent ("fb_mobile_add_payment_info", null, eventParameters);
 	}
 
@@ -69,12 +69,12 @@ public static class SPFacebookAnalytics
 	public static void CompletedTutorial (bool IsIsSuccsessed, string ContentId)
 	{
 		var eventParameters = new Dictionary<string, object> ();
-		int fbtsIsSucceeded = 0;
+		int successFlag = 0;
 		if (IsIsSuccsessed) {
-			fbtsIsSucceeded = 1;
+			successFlag = 1;
 		}
 
-		eventParameters ["fb_success"] = fbtsIsSucceeded;
+		eventParameters ["fb_success"] = successFlag;
 		eventParameters ["fb_content_id"] = ContentId;
 		FB.AppEvents.LogEvent ("fb_mobile_tutorial_completion", null, eventParameters);
 	}
@@ -82,9 +82,9 @@ public static class SPFacebookAnalytics
 	public static void InitiatedCheckout (float price, int itemsCount, string ContentType, string ContentId, bool IsPaymentInfoAvailable, string Currency = "USD")
 	{
 		var eventParameters = new Dictionary<string, object> ();
-		int fbicIsPaymentInfoAvailable = 0;
+		int paymentInfoFlag = 0;
 		if (IsPaymentInfoAvailable) {
-			fbicIsPaymentInfoAvailable = 1;
+			paymentInfoFlag = 1;
 		}
 
 		eventParameters ["fb_content_type"] = ContentType;
@@ -92,7 +92,7 @@ public static class SPFacebookAnalytics
 		// Item count is a parameter while price is the summed value. For example, 3 items for 2.99
 		// logs 2.99 with fb_num_items 3.
 		eventParameters ["fb_num_items"] = itemsCount;
-		eventParameters ["fb_payment_info_available"] = fbicIsPaymentInfoAvailable;
+		eventParameters ["fb_payment_info_available"] = paymentInfoFlag;
 		eventParameters ["fb_currency"] = Currency;
 
 		FB.AppEvents.LogEvent ("fb_mobile_initiated_checkout", price, eventParameters);
@@ -123,13 +123,13 @@ public static class SPFacebookAnalytics
 	public static void Searched (string ContentType, string SearchString, bool IsIsSuccsessed)
 	{
 		var eventParameters = new Dictionary<string, object> ();
-		int fbsfbsIsSucceeded = 0;
+		int successFlag = 0;
 		if (IsIsSuccsessed) {
-			fbsfbsIsSucceeded = 1;
+			successFlag = 1;
 		}
 		eventParameters ["fb_content_type"] = ContentType;
 		eventParameters ["fb_search_string"] = SearchString;
-		eventParameters ["fb_success"] = fbsfbsIsSucceeded;
+		eventParameters ["fb_success"] = successFlag;
 		FB.AppEvents.LogEvent ("fb_mobile_search", null, eventParameters);
 	}
 
