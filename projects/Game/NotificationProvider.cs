@@ -25,16 +25,16 @@ public class NotificationProvider : MonoBehaviour, INotificationProvider {
 
                     string objectName = "(singleton) " + typeof(NotificationProvider).ToString();
 
-                    GameObject obj = GameObject.Find(objectName);
-                    if (obj == null) {
-                        obj = new GameObject();
-                        obj.name = objectName;
+                    GameObject singleton = GameObject.Find(objectName);
+                    if (singleton == null) {
+                        singleton = new GameObject();
+                        singleton.name = objectName;
                     }
 
                     Debug.Log(objectName);
 
-                    _instance = obj.AddComponent<NotificationProvider>();
-                    DontDestroyOnLoad(obj);
+                    _instance = singleton.AddComponent<NotificationProvider>();
+                    DontDestroyOnLoad(singleton);
                 }
             }
 
