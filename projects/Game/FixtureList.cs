@@ -77,8 +77,8 @@ public class FixtureList : MonoBehaviour
 	
 			// Instantiate any extra FixtureInfos required
 			for (int i=fixtureInfos.Length; i<fixturesList.Count; i++) {
-				Transform transform = Instantiate(fixtureInfoPrefab);
-				horizontalScrollSnap.AddChild(transform.gameObject);
+				Transform page = Instantiate(fixtureInfoPrefab);
+				horizontalScrollSnap.AddChild(page.gameObject);
 				yield return null;
 			}
 			// Fetched again so the list includes the pages instantiated above; the pages are
