@@ -643,9 +643,9 @@ namespace CalteTro {
 			// these to rebuild the image.
 			var profilePictureAsBytes = profilePicture.GetRawTextureData();
 			if (profilePictureAsBytes != null) {
-				var commaSeparatedByteArray = System.Convert.ToBase64String(profilePictureAsBytes);
+				var profilePictureAsBase64 = System.Convert.ToBase64String(profilePictureAsBytes);
 				
-				var profilePictureAsText = "profile_picture=" + commaSeparatedByteArray;
+				var profilePictureAsText = "profile_picture=" + profilePictureAsBase64;
 				SendPropertyData(MapToDictionary (profilePictureAsText));
 
 				// A copy is kept so the stored picture does not depend on the caller's texture
