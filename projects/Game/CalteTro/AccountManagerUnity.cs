@@ -651,7 +651,7 @@ namespace CalteTro {
 				// A copy is kept so the stored picture does not depend on the caller's texture
 				// staying alive.
 				Destroy(this.UserProfilePicture);
-				this.UserProfilePicture = (Texture2D)MonoBehaviour.Instantiate(profilePicture);
+				this.UserProfilePicture = MonoBehaviour.Instantiate(profilePicture);
 				
 				Events.instance.Raise(new GameEvent("ProfilePictureUpdated"));
 			}
