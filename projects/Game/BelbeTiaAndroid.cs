@@ -20,12 +20,12 @@ public class BelbeTiaAndroid : MonoBehaviour, ILocationServiceProvider, IDeviceI
 			// replace this one, since only this getter assigns the field.
 			if (_instance == null)
 			{
-				GameObject prefab = new GameObject();
-				_instance = prefab.AddComponent<BelbeTiaAndroid>();
-				prefab.name = "(singleton) " + typeof(BelbeTiaAndroid).ToString();
+				GameObject singleton = new GameObject();
+				_instance = singleton.AddComponent<BelbeTiaAndroid>();
+				singleton.name = "(singleton) " + typeof(BelbeTiaAndroid).ToString();
 				// Kept across scene loads so the Java handles gathered in Awake stay valid for the
 				// whole session.
-				DontDestroyOnLoad(prefab);
+				DontDestroyOnLoad(singleton);
 			}
 
 			return _instance;
