@@ -37,10 +37,10 @@ public class BelbeTiaIOS : MonoBehaviour, ILocationServiceProvider, IDeviceInfoP
 		{
 			if (_instance == null)
 			{
-				GameObject prefab = new GameObject();
-				_instance = prefab.AddComponent<BelbeTiaIOS>();
-				prefab.name = "(singleton) " + typeof(BelbeTiaIOS).ToString();
-				DontDestroyOnLoad(prefab);
+				GameObject singleton = new GameObject();
+				_instance = singleton.AddComponent<BelbeTiaIOS>();
+				singleton.name = "(singleton) " + typeof(BelbeTiaIOS).ToString();
+				DontDestroyOnLoad(singleton);
 			}
 			
 			return _instance;
