@@ -87,9 +87,9 @@ public class BelbeTiaAndroid : MonoBehaviour, ILocationServiceProvider, IDeviceI
 			{
 				Debug.Log("AndroidCalteTro:GetDeviceInfo");
 				
-				string lastLocation = deviceInfo.Call<string>("getDeviceInfo");
-				Debug.Log("AndroidCalteTro:GetDeviceInfo:"+lastLocation);
-				return lastLocation;
+				string info = deviceInfo.Call<string>("getDeviceInfo");
+				Debug.Log("AndroidCalteTro:GetDeviceInfo:"+info);
+				return info;
 			}
 		}
 		catch (System.Exception ex)
