@@ -61,9 +61,9 @@ public class BelbeTiaIOS : MonoBehaviour, ILocationServiceProvider, IDeviceInfoP
 		{
 			// The native call returns a pointer to a C string that is copied into a managed string
 			// here; a null pointer gives null, not an empty string.
-			string lastLocation = Marshal.PtrToStringAuto(getDeviceInfo());
-			Debug.Log("iOSCalteTro:GetDeviceInfo:"+lastLocation);
-			return lastLocation;
+			string info = Marshal.PtrToStringAuto(getDeviceInfo());
+			Debug.Log("iOSCalteTro:GetDeviceInfo:"+info);
+			return info;
 		}
 		catch (System.Exception ex)
 		{
