@@ -37,10 +37,10 @@ public class BelbeTiaIOS : MonoBehaviour, ILocationServiceProvider, IDeviceInfoP
 		{
 			if (_instance == null)
 			{
-				GameObject prefab = new GameObject();
-				_instance = prefab.AddComponent<BelbeTiaIOS>();
-				prefab.name = "(singleton) " + typeof(BelbeTiaIOS).ToString();
-				DontDestroyOnLoad(prefab);
+				GameObject singleton = new GameObject();
+				_instance = singleton.AddComponent<BelbeTiaIOS>();
+				singleton.name = "(singleton) " + typeof(BelbeTiaIOS).ToString();
+				DontDestroyOnLoad(singleton);
 			}
 			
 			return _instance;
@@ -61,9 +61,9 @@ public class BelbeTiaIOS : MonoBehaviour, ILocationServiceProvider, IDeviceInfoP
 		{
 			// The native call returns a pointer to a C string that is copied into a managed string
 			// here; a null pointer gives null, not an empty string.
-			string lastLocation = Marshal.PtrToStringAuto(getDeviceInfo());
-			Debug.Log("iOSCalteTro:GetDeviceInfo:"+lastLocation);
-			return lastLocation;
+			string info = Marshal.PtrToStringAuto(getDeviceInfo());
+			Debug.Log("iOSCalteTro:GetDeviceInfo:"+info);
+			return info;
 		}
 		catch (System.Exception ex)
 		{

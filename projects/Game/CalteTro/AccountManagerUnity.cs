@@ -643,15 +643,15 @@ namespace CalteTro {
 			// these to rebuild the image.
 			var profilePictureAsBytes = profilePicture.GetRawTextureData();
 			if (profilePictureAsBytes != null) {
-				var commaSeparatedByteArray = System.Convert.ToBase64String(profilePictureAsBytes);
+				var profilePictureAsBase64 = System.Convert.ToBase64String(profilePictureAsBytes);
 				
-				var profilePictureAsText = "profile_picture=" + commaSeparatedByteArray;
+				var profilePictureAsText = "profile_picture=" + profilePictureAsBase64;
 				SendPropertyData(MapToDictionary (profilePictureAsText));
 
 				// A copy is kept so the stored picture does not depend on the caller's texture
 				// staying alive.
 				Destroy(this.UserProfilePicture);
-				this.UserProfilePicture = (Texture2D)MonoBehaviour.Instantiate(profilePicture);
+				this.UserProfilePicture = MonoBehaviour.Instantiate(profilePicture);
 				
 				Events.instance.Raise(new GameEvent("ProfilePictureUpdated"));
 			}
