@@ -376,7 +376,7 @@ public class Swipe : MonoBehaviour
         }
 
         // This timestamp is the start point for the strength timing.
-        _lastStepTime = System.DateTime.Now;
+        _lastStepTime = DateTime.Now;
         _currentMouseState = position;
         _previousMouseState = _currentMouseState;
         _currentStepMouseState = position;
