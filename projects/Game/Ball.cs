@@ -178,7 +178,7 @@ public class Ball : MonoBehaviour {
             switch (e.EventName)
             {
                 case "StopBall":
-                    _stopRequestTime = System.DateTime.Now;
+                    _stopRequestTime = DateTime.Now;
                     _stopRequest = true;
                     _deflectRequest = false;
                     break;
