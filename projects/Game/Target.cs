@@ -163,7 +163,7 @@ public class Target : MonoBehaviour
     {
         Message.GetComponent<SpriteRenderer>().sprite = null;
 
-        float targetChance = UnityEngine.Random.value;
+        float targetChance = Random.value;
         // Roughly a 20% chance of a precision bonus, 20% of an extra-ball bonus, and 60% of none;
         // only the first two count toward targets-total.
         if (targetChance < 0.2f)
