@@ -281,7 +281,7 @@ public class Ball : MonoBehaviour {
         _currBallRotationSpeed = 0;
         // v.x from -1..1 gives pan of ±half the pan range (±45° by default). v.y and v.z from 0..1
         // map linearly onto tilt and strength.
-        float pan = (float)(v.x*Math.Abs(MaxPan - MinPan)/2.0f);
+        float pan = v.x*Math.Abs(MaxPan - MinPan)/2.0f;
         float tilt = v.y*(MaxTilt - MinTilt) + MinTilt;
         float strength = v.z * ( MaxStrength - MinStrength) + MinStrength;
         // Builds the launch vector as forward × strength, tilted and panned, then rotated toward
