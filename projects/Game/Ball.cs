@@ -201,8 +201,8 @@ public class Ball : MonoBehaviour {
                     float spin = float.Parse(e.EventParameter);
                     // Maps a 0..1 spin parameter onto MinSpin..MaxSpin. The value is negated about
                     // X, and SetSpin turns it into the swipe plane.
-                    float spin2 = spin * (MaxSpin - MinSpin) + MinSpin;
-                    SetSpin(new Vector3(-spin2, 0, 0));
+                    float scaledSpin = spin * (MaxSpin - MinSpin) + MinSpin;
+                    SetSpin(new Vector3(-scaledSpin, 0, 0));
                     break;
                 case "DeflectBall":
                     _deflectVector = Utilities.ParseVector3(e.EventParameter);
