@@ -231,7 +231,7 @@ public class Points : MonoBehaviour
 						break;
 					}
 
-					GameObject coins = (GameObject)Object.Instantiate(guiCoin);
+					GameObject coins = Object.Instantiate(guiCoin);
 					// The third part is a world position converted to screen space because the
 					// coin is parented under a UI icon.
 					Vector3 position = Utilities.ParseVector3(pts[2]);
