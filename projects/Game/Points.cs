@@ -91,10 +91,10 @@ public class Points : MonoBehaviour
 
 				// Expects "typeXmultiplier;band;position", e.g. "high_scoreX3;2;..."; any other
 				// part count is ignored without effect.
-				string[] pts = ge.EventParameter.Split(';');
-				if(pts.Length == 3)
+				string[] parts = ge.EventParameter.Split(';');
+				if(parts.Length == 3)
 				{
-					string pointsDefinition = pts[0].Trim();
+					string pointsDefinition = parts[0].Trim();
 					Debug.Log ("Points: " + pointsDefinition);
 
 					int numCoins = 0;
@@ -192,7 +192,7 @@ public class Points : MonoBehaviour
 						}
 					}
 
-					string pointsBand = pts[1].Trim();
+					string pointsBand = parts[1].Trim();
 					Debug.Log ("Points band: " + pointsBand);
 
 					// Band 0 aligns the panel to the goal's left edge, band 2 to the right edge,
@@ -234,7 +234,7 @@ public class Points : MonoBehaviour
 					GameObject coins = Object.Instantiate(guiCoin);
 					// The third part is a world position converted to screen space because the
 					// coin is parented under a UI icon.
-					Vector3 position = Utilities.ParseVector3(pts[2]);
+					Vector3 position = Utilities.ParseVector3(parts[2]);
 					coins.transform.position = mainCamera.WorldToScreenPoint(position);
 					coins.transform.SetParent(coinsIcon.transform);
 					coins.GetComponent<GUICoinMovement>().SetNumCoins(numCoins);
