@@ -204,29 +204,29 @@ public class Points : MonoBehaviour
 					{
 						case 0:
 						{
-							Vector3 bounds = new Vector3(goalBounds.min.x, goalBounds.center.y, goalBounds.center.z);
+							Vector3 panelPosition = new Vector3(goalBounds.min.x, goalBounds.center.y, goalBounds.center.z);
 							// Reads the panel sprite set above, so the width follows the sprite
 							// just chosen.
-							bounds.x += Panel.GetComponent<SpriteRenderer>().bounds.size.x / 2f;
-							Panel.transform.position = bounds;
-							Burst.GetComponent<Animation>().transform.position = bounds;
+							panelPosition.x += Panel.GetComponent<SpriteRenderer>().bounds.size.x / 2f;
+							Panel.transform.position = panelPosition;
+							Burst.GetComponent<Animation>().transform.position = panelPosition;
 						}
 						break;
 						
 						case 2:
 						{
-							Vector3 bounds = new Vector3(goalBounds.max.x, goalBounds.center.y, goalBounds.center.z);
-							bounds.x -= Panel.GetComponent<SpriteRenderer>().bounds.size.x / 2f;
-							Panel.transform.position = bounds;
-							Burst.GetComponent<Animation>().transform.position = bounds;
+							Vector3 panelPosition = new Vector3(goalBounds.max.x, goalBounds.center.y, goalBounds.center.z);
+							panelPosition.x -= Panel.GetComponent<SpriteRenderer>().bounds.size.x / 2f;
+							Panel.transform.position = panelPosition;
+							Burst.GetComponent<Animation>().transform.position = panelPosition;
 						}
 						break;
 
 						default:
 						{
-							Vector3 bounds = new Vector3(goalBounds.center.x, goalBounds.center.y, goalBounds.center.z);
-							Panel.transform.position = bounds;
-							Burst.GetComponent<Animation>().transform.position = bounds;
+							Vector3 panelPosition = new Vector3(goalBounds.center.x, goalBounds.center.y, goalBounds.center.z);
+							Panel.transform.position = panelPosition;
+							Burst.GetComponent<Animation>().transform.position = panelPosition;
 						}
 						break;
 					}
