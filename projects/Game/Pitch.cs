@@ -37,7 +37,7 @@ public class Pitch : MonoBehaviour {
 
         if (!_firstStep) {
 
-            if (!_inside && (inside != false)) {
+            if (!_inside && inside) {
 
                 // Entering the ground.
                 Events.instance.Raise(new GameEvent(GameEvents.PitchEnter));
