@@ -23,13 +23,13 @@ public class Pitch : MonoBehaviour {
 
         bool inside = false;
 
-        GameObject obj = GameObject.FindGameObjectWithTag("Ball");
+        GameObject ball = GameObject.FindGameObjectWithTag("Ball");
 
         // A missing ball counts as outside, so its removal raises PitchExit if it was inside.
-        if (obj != null) {
+        if (ball != null) {
 
-            Vector3 position = obj.transform.position;
-            if (bounds.Contains(obj.transform.position)) {
+            Vector3 position = ball.transform.position;
+            if (bounds.Contains(ball.transform.position)) {
 
                 inside = true;
             }
