@@ -53,13 +53,13 @@ public class Goal : MonoBehaviour {
         // Once a goal or a deflection has fired, no more checks run until the next TakeShot.
         if (!_isTriggerFired) {
 
-            GameObject obj = GameObject.FindGameObjectWithTag(_targetName);
+            GameObject target = GameObject.FindGameObjectWithTag(_targetName);
 
-            if (obj != null) {
+            if (target != null) {
 
                 // Check if ball is moving "towards" this game object.
 
-                Vector3 currentTargetPosition = obj.transform.position;
+                Vector3 currentTargetPosition = target.transform.position;
                 Vector3 myPosition = this.transform.position;
 
                 // Only a crossing in the +z direction between the last frame and this one counts.
