@@ -35,10 +35,10 @@ public class GUICoinMovement : MonoBehaviour {
 		}
 	}
 	
-	private Vector2 getPosAtTime(float dt){
+	private Vector2 getPosAtTime(float elapsed){
 		Vector3 result = new Vector2();
-		result.x = initialPos.x + initialVelocity.x * dt;
-		result.y = initialPos.y + initialVelocity.y * dt - 0.5f * 9.81f * dt * dt; 
+		result.x = initialPos.x + initialVelocity.x * elapsed;
+		result.y = initialPos.y + initialVelocity.y * elapsed - 0.5f * 9.81f * elapsed * elapsed; 
 		return result;
 	}
 	
