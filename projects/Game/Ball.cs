@@ -178,7 +178,7 @@ public class Ball : MonoBehaviour {
             switch (e.EventName)
             {
                 case "StopBall":
-                    _stopRequestTime = System.DateTime.Now;
+                    _stopRequestTime = DateTime.Now;
                     _stopRequest = true;
                     _deflectRequest = false;
                     break;
@@ -201,8 +201,8 @@ public class Ball : MonoBehaviour {
                     float spin = float.Parse(e.EventParameter);
                     // Maps a 0..1 spin parameter onto MinSpin..MaxSpin. The value is negated about
                     // X, and SetSpin turns it into the swipe plane.
-                    float spin2 = spin * (MaxSpin - MinSpin) + MinSpin;
-                    SetSpin(new Vector3(-spin2, 0, 0));
+                    float scaledSpin = spin * (MaxSpin - MinSpin) + MinSpin;
+                    SetSpin(new Vector3(-scaledSpin, 0, 0));
                     break;
                 case "DeflectBall":
                     _deflectVector = Utilities.ParseVector3(e.EventParameter);
@@ -281,7 +281,7 @@ public class Ball : MonoBehaviour {
         _currBallRotationSpeed = 0;
         // v.x from -1..1 gives pan of ±half the pan range (±45° by default). v.y and v.z from 0..1
         // map linearly onto tilt and strength.
-        float pan = (float)(v.x*Math.Abs(MaxPan - MinPan)/2.0f);
+        float pan = v.x*Math.Abs(MaxPan - MinPan)/2.0f;
         float tilt = v.y*(MaxTilt - MinTilt) + MinTilt;
         float strength = v.z * ( MaxStrength - MinStrength) + MinStrength;
         // Builds the launch vector as forward × strength, tilted and panned, then rotated toward
