@@ -78,7 +78,7 @@ public class GameManager : MonoBehaviour {
 					string singletonName = "(singleton) " + typeof(GameManager).ToString();
 					GameObject instance = GameObject.Find(singletonName);
 					if (instance == null) {
-						instance = Instantiate(Resources.Load<GameObject>("Prefabs/GameManager")) as GameObject;
+						instance = Instantiate(Resources.Load<GameObject>("Prefabs/GameManager"));
 						instance.name = singletonName;
 					}
 
@@ -103,13 +103,13 @@ public class GameManager : MonoBehaviour {
 		// The listener is removed in OnDestroy.
 		Events.instance.AddListener<GameEvent>(OnGameEvent);
 		
-		_managers["Audio"]= Instantiate(Resources.Load<GameObject>("Prefabs/AudioManager")) as GameObject;
+		_managers["Audio"]= Instantiate(Resources.Load<GameObject>("Prefabs/AudioManager"));
         _managers["Audio"].name = "(singleton) " + typeof(AudioManager).ToString();
 			
-		_managers["Facebook"]= Instantiate(Resources.Load<GameObject>("Prefabs/FacebookProvider")) as GameObject;
+		_managers["Facebook"]= Instantiate(Resources.Load<GameObject>("Prefabs/FacebookProvider"));
         _managers["Facebook"].name = "(singleton) " + typeof(FacebookProvider).ToString();
 
-		_managers["Notification"]= Instantiate(Resources.Load<GameObject>("Prefabs/NotificationProvider")) as GameObject;
+		_managers["Notification"]= Instantiate(Resources.Load<GameObject>("Prefabs/NotificationProvider"));
         _managers["Notification"].name = "(singleton) " + typeof(NotificationProvider).ToString();
 
 		// These managers survive scene loads.
@@ -461,7 +461,7 @@ public class GameManager : MonoBehaviour {
 				GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 				if (!canvas.transform.Find("ExitDialogue")) {
 					GameObject exitDialogue;
-					exitDialogue = Instantiate(Resources.Load<GameObject>("Prefabs/ExitDialogue")) as GameObject;
+					exitDialogue = Instantiate(Resources.Load<GameObject>("Prefabs/ExitDialogue"));
 					exitDialogue.name = "ExitDialogue";
 					exitDialogue.transform.SetParent(canvas.transform, false);
 				}
@@ -758,7 +758,7 @@ public class GameManager : MonoBehaviour {
 					// Show Shop message
 					GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 					GameObject shopMessage;
-					shopMessage = Instantiate (Resources.Load<GameObject>("Prefabs/ShopMessage")) as GameObject;
+					shopMessage = Instantiate (Resources.Load<GameObject>("Prefabs/ShopMessage"));
 					shopMessage.transform.SetParent(canvas.transform, false);
 
 					// Never show this message again
@@ -782,7 +782,7 @@ public class GameManager : MonoBehaviour {
 					// Show SHOTS message
 					GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 					GameObject shotsMessage;
-					shotsMessage = Instantiate (Resources.Load<GameObject>("Prefabs/ShotsMessage")) as GameObject;
+					shotsMessage = Instantiate (Resources.Load<GameObject>("Prefabs/ShotsMessage"));
 					shotsMessage.transform.SetParent(canvas.transform, false);
 				}
 				
@@ -799,7 +799,7 @@ public class GameManager : MonoBehaviour {
 					// Show Countdown help message
 					GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 					GameObject countDownMessage;
-					countDownMessage = Instantiate (Resources.Load<GameObject>("Prefabs/CountDownMessage")) as GameObject;
+					countDownMessage = Instantiate (Resources.Load<GameObject>("Prefabs/CountDownMessage"));
 					countDownMessage.transform.SetParent(canvas.transform, false);
 				}
 				break;
@@ -1031,7 +1031,7 @@ public class GameManager : MonoBehaviour {
 				// Spawn the pause screen
 				GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 				GameObject pauseDialogue;
-				pauseDialogue = Instantiate (Resources.Load<GameObject>("Prefabs/PauseDialogue")) as GameObject;
+				pauseDialogue = Instantiate (Resources.Load<GameObject>("Prefabs/PauseDialogue"));
 				pauseDialogue.transform.SetParent(canvas.transform, false);
 				break;
 			}
@@ -1131,7 +1131,7 @@ public class GameManager : MonoBehaviour {
 			// Show WIND help message
 			GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 			GameObject windMessage;
-			windMessage = Instantiate (Resources.Load<GameObject>("Prefabs/WindMessage")) as GameObject;
+			windMessage = Instantiate (Resources.Load<GameObject>("Prefabs/WindMessage"));
 			windMessage.transform.SetParent(canvas.transform, false);
 		}
 	}
@@ -1190,7 +1190,7 @@ public class GameManager : MonoBehaviour {
 		}
 	
 		GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
-		genericToast = Instantiate (Resources.Load<PopupMessage>("Prefabs/PopupMessage")) as PopupMessage;
+		genericToast = Instantiate (Resources.Load<PopupMessage>("Prefabs/PopupMessage"));
 		genericToast.transform.SetParent(canvas.transform, false);
 		genericToast.SetContent(title, message, icon);
 	}
@@ -1241,7 +1241,7 @@ public class GameManager : MonoBehaviour {
 	private void ShowResultDialog() {
 		GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 		GameObject resultDialogue;
-		resultDialogue = Instantiate (Resources.Load<GameObject>("Prefabs/SessionDialogue")) as GameObject;
+		resultDialogue = Instantiate (Resources.Load<GameObject>("Prefabs/SessionDialogue"));
 		resultDialogue.transform.SetParent(canvas.transform, false);
 	}
 	
@@ -1261,7 +1261,7 @@ public class GameManager : MonoBehaviour {
 				// Only show the dialogue if it's not there already
 				GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 
-				progressBarDialog = Instantiate(Resources.Load<GameObject>("Prefabs/ProgressBarDialogue")) as GameObject;
+				progressBarDialog = Instantiate(Resources.Load<GameObject>("Prefabs/ProgressBarDialogue"));
 				progressBarDialog.name = "ProgressBarDialog";
 				progressBarDialog.transform.SetParent(canvas.transform, false);
 			}
