@@ -520,23 +520,23 @@ public class GameManager : MonoBehaviour {
 						Events.instance.Raise(new GameEvent("MoveCamera", CameraView.GoalCamView.ToString()));
 					}
 					
-					string[] cameraPointField = data[0].Split('X');
-					int multiplynum = int.Parse(cameraPointField[1]);
+					string[] scoreParts = data[0].Split('X');
+					int multiplier = int.Parse(scoreParts[1]);
 					
 					// A bought perfect zone replaces the zone value with PerfectScore but keeps
 					// the multiplier, so "low_scoreX3" gives 1000 × 3 = 3000.
 					if (_isPerfectZone) {
 						// This is +=, so two goal events in one shot add up. _shotScore goes back
 						// to zero only at ShotBegin.
-						_shotScore += PerfectScore * multiplynum;
+						_shotScore += PerfectScore * multiplier;
 					}
 					else {
 						
 						if (data[0].IndexOf("low_score") >= 0) {
-							_shotScore += GoalLowScore* multiplynum;
+							_shotScore += GoalLowScore* multiplier;
 						}
 						else if (data[0].IndexOf("high_score") >= 0) {
-							_shotScore += GoalHighScore* multiplynum;
+							_shotScore += GoalHighScore* multiplier;
 						}
 						
 					}
