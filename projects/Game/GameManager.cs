@@ -614,9 +614,9 @@ public class GameManager : MonoBehaviour {
 						GameObject[] _goalPosts = GameObject.FindGameObjectsWithTag("GoalPostMesh");
 						foreach (GameObject goalpost in _goalPosts) {
 							if (goalpost) {
-								Texture2D goalmeshMaterial = ResourceManagerUnity.Instance.Load<Texture2D>(TorriTroManagerUnity.Instance.SelectedCompetition, "Game", "goal_and_pad_d", "goal_and_pad_d", "jpg");
+								Texture2D goalMeshTexture = ResourceManagerUnity.Instance.Load<Texture2D>(TorriTroManagerUnity.Instance.SelectedCompetition, "Game", "goal_and_pad_d", "goal_and_pad_d", "jpg");
 								Renderer renderer = goalpost.GetComponent<MeshRenderer>();
-								renderer.material.SetTexture("_MainTex", goalmeshMaterial);
+								renderer.material.SetTexture("_MainTex", goalMeshTexture);
 							}
 						}
 					}
@@ -1370,13 +1370,13 @@ public class GameManager : MonoBehaviour {
 	/// override.
 	/// </summary>
 	private void ReloadDynamicConfig() {
-		int ball_count = 0;
-		if (Int32.TryParse(RegistryManagerUnity.Instance.GetLocalProperty("GameScene", "BallCount"), out ball_count)) {
-			InitialBallCount = ball_count;
+		int ballCount = 0;
+		if (Int32.TryParse(RegistryManagerUnity.Instance.GetLocalProperty("GameScene", "BallCount"), out ballCount)) {
+			InitialBallCount = ballCount;
 		}
-		bool rpBar = false;
-		if (Boolean.TryParse(RegistryManagerUnity.Instance.GetLocalProperty("GameScene", "UseProgressBar"), out rpBar)) {
-			UseProgressBar = rpBar;
+		bool useProgressBar = false;
+		if (Boolean.TryParse(RegistryManagerUnity.Instance.GetLocalProperty("GameScene", "UseProgressBar"), out useProgressBar)) {
+			UseProgressBar = useProgressBar;
 		}
 			
 		int lowScore = 0;
