@@ -113,8 +113,8 @@ public class GameManager : MonoBehaviour {
         _managers["Notification"].name = "(singleton) " + typeof(NotificationProvider).ToString();
 
 		// These managers survive scene loads.
-		foreach (GameObject _prefabInstance in _managers.Values) {
-			DontDestroyOnLoad(_prefabInstance);
+		foreach (GameObject manager in _managers.Values) {
+			DontDestroyOnLoad(manager);
 		}
 		bool audioPreference = true;
 		// When the setting is missing, the audio default stays as it is.
@@ -611,8 +611,8 @@ public class GameManager : MonoBehaviour {
 						UpdateMyScoreFlag();
 
 						//Load goal mesh material textures
-						GameObject[] _goalPosts = GameObject.FindGameObjectsWithTag("GoalPostMesh");
-						foreach (GameObject goalpost in _goalPosts) {
+						GameObject[] goalPosts = GameObject.FindGameObjectsWithTag("GoalPostMesh");
+						foreach (GameObject goalpost in goalPosts) {
 							if (goalpost) {
 								Texture2D goalMeshTexture = ResourceManagerUnity.Instance.Load<Texture2D>(TorriTroManagerUnity.Instance.SelectedCompetition, "Game", "goal_and_pad_d", "goal_and_pad_d", "jpg");
 								Renderer renderer = goalpost.GetComponent<MeshRenderer>();
