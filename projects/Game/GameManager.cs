@@ -1077,10 +1077,10 @@ public class GameManager : MonoBehaviour {
 
 	private void UpdateMyScoreFlag() {
 
-		GameObject flagTemplate = GameObject.Find("SelectedTeamFlag");
-		if (flagTemplate != null) {
-			Image sprite = flagTemplate.GetComponent<Image>();
-			if (sprite != null) {
+		GameObject selectedTeamFlag = GameObject.Find("SelectedTeamFlag");
+		if (selectedTeamFlag != null) {
+			Image flagImage = selectedTeamFlag.GetComponent<Image>();
+			if (flagImage != null) {
 				
 				string competitionId = TorriTroManagerUnity.Instance.SelectedCompetition;
 				string fixtureId = TorriTroManagerUnity.Instance.SelectedFixture;
@@ -1095,10 +1095,10 @@ public class GameManager : MonoBehaviour {
 					if (fixture.fixtureId == fixtureId) {
 						// Any team value other than "teamA" loads team B's flag.
 						if (team == "teamA") {
-							sprite.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamAName.ToLower(), "flag_a", "png");
+							flagImage.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamAName.ToLower(), "flag_a", "png");
 						}
 						else {
-							sprite.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamBName.ToLower(), "flag_b", "png");
+							flagImage.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamBName.ToLower(), "flag_b", "png");
 						}
 					}
 				}
