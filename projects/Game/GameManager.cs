@@ -336,7 +336,7 @@ public class GameManager : MonoBehaviour {
 		
 		Debug.Log("HideCountDownClock");
 		if (pos.y < 100) {
-			if (hide == true) {
+			if (hide) {
 				pos.y = pos.y+100;
 				countDownClock.transform.position = pos; 
 			}
