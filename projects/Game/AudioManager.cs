@@ -20,7 +20,7 @@ public class AudioManager : MonoBehaviour {
                 GameObject _gameObject = GameObject.Find(singletonName);
                 if (_gameObject == null)
                 {
-                    _gameObject = (GameObject)Instantiate(Resources.Load<GameObject>("Prefabs/AudioManager"));
+                    _gameObject = Instantiate(Resources.Load<GameObject>("Prefabs/AudioManager"));
                     _gameObject.name = singletonName;
                 }
                 Debug.Log(singletonName);
