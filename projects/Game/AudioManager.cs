@@ -17,15 +17,15 @@ public class AudioManager : MonoBehaviour {
             if (_instance == null)
             {
                 string singletonName = "(singleton) " + typeof(AudioManager).ToString();
-                GameObject _gameObject = GameObject.Find(singletonName);
-                if (_gameObject == null)
+                GameObject instance = GameObject.Find(singletonName);
+                if (instance == null)
                 {
-                    _gameObject = Instantiate(Resources.Load<GameObject>("Prefabs/AudioManager"));
-                    _gameObject.name = singletonName;
+                    instance = Instantiate(Resources.Load<GameObject>("Prefabs/AudioManager"));
+                    instance.name = singletonName;
                 }
                 Debug.Log(singletonName);
-                _instance = _gameObject.GetComponent<AudioManager>();
-                DontDestroyOnLoad(_gameObject);
+                _instance = instance.GetComponent<AudioManager>();
+                DontDestroyOnLoad(instance);
             }
 
             return _instance;
