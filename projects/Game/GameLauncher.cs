@@ -40,7 +40,7 @@ public class GameLauncher : MonoBehaviour
 		}
 		
 		// Stops the screen dimming during play, when there may be no touch input for a while.
-		Screen.sleepTimeout = (int)SleepTimeout.NeverSleep;
+		Screen.sleepTimeout = SleepTimeout.NeverSleep;
 	}
 	
 	private void Update()
