@@ -323,19 +323,19 @@ public class CountdownClock : MonoBehaviour
         string[] timeSplit = text.Split(separator);
         if (timeSplit.Length == 4)
         {
-            int[] chars = new int[4];
+            int[] fields = new int[4];
             for (int i = 0; i < 4; i++)
             {
-                if (!Int32.TryParse(timeSplit[i], out chars[i]))
+                if (!Int32.TryParse(timeSplit[i], out fields[i]))
                 {
                     Debug.LogError("Wrong time format");
                     return default(TimeSpan);
                 }
             }
 
-            if (chars[0] >= 0 && chars[1] >= 0 && chars[1] <= 23 && chars[2] >= 0 && chars[2] <= 59 && chars[3] >= 0 && chars[3] <= 59)
+            if (fields[0] >= 0 && fields[1] >= 0 && fields[1] <= 23 && fields[2] >= 0 && fields[2] <= 59 && fields[3] >= 0 && fields[3] <= 59)
             {
-                return new TimeSpan(chars[0], chars[1], chars[2], chars[3]);
+                return new TimeSpan(fields[0], fields[1], fields[2], fields[3]);
             }
         }
 
