@@ -82,16 +82,16 @@ public class SessionDialogue : MonoBehaviour
 		// from updating.
 		double successfulGoals = int.Parse(shots);
 		double totalGoals = int.Parse(shotsInTotal);
-		double successfulShots = int.Parse(hits);
-		double totalShots = int.Parse(hitsInTotal);
+		double targetsHit = int.Parse(hits);
+		double totalTargets = int.Parse(hitsInTotal);
 		
 		if(totalGoals > 0)
 		{
-			if(totalShots > 0)
+			if(totalTargets > 0)
 			{
 				// Goals weigh 90% and target hits 10%, truncated, e.g. 3/4 goals and 1/2 targets
 				// give 67 + 5 = 72%.
-				int accuracy = (int)((90.0 * (successfulGoals / totalGoals)) + (10.0 * (successfulShots / totalShots)));
+				int accuracy = (int)((90.0 * (successfulGoals / totalGoals)) + (10.0 * (targetsHit / totalTargets)));
 				TotalAccuracy.text = accuracy + "%";
 			}
 			else
