@@ -51,11 +51,11 @@ public class SessionDialogue : MonoBehaviour
 				{
 					// Flag asset names are the lower-cased team names inside the app-specific
 					// flags package.
-					this.WinnerFlag.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamAName.ToLower(), "flag_a", "png");
+					WinnerFlag.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamAName.ToLower(), "flag_a", "png");
 				}
 				else
 				{
-					this.WinnerFlag.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamBName.ToLower(), "flag_b", "png");
+					WinnerFlag.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamBName.ToLower(), "flag_b", "png");
 				}
 			}
 		}
