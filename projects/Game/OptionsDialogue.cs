@@ -36,7 +36,7 @@ public class OptionsDialogue : MonoBehaviour {
     /// </summary>
     protected virtual void OnGameEvent(GameEvent ge) {
 
-        GameObject obj = null;
+        GameObject dialogue = null;
 
         switch (ge.EventName) {
 
@@ -45,24 +45,24 @@ public class OptionsDialogue : MonoBehaviour {
                 // The tutorials, audio and notifications cases all load the same Dialogue prefab.
                 // SetParent with false keeps the prefab's local layout under this dialogue's
                 // parent.
-                obj = GameObject.Instantiate(Resources.Load("prefabs/Dialogue")) as GameObject;
-                obj.transform.SetParent(this.transform.parent, false);
+                dialogue = GameObject.Instantiate(Resources.Load("prefabs/Dialogue")) as GameObject;
+                dialogue.transform.SetParent(this.transform.parent, false);
 
                 AudioManager.Instance.Play("Open");
                 break;
 
             case GameEvents.AudioDialogue:
 
-                obj = GameObject.Instantiate(Resources.Load("prefabs/Dialogue")) as GameObject;
-                obj.transform.SetParent(this.transform.parent, false);
+                dialogue = GameObject.Instantiate(Resources.Load("prefabs/Dialogue")) as GameObject;
+                dialogue.transform.SetParent(this.transform.parent, false);
 
                 AudioManager.Instance.Play("Open");
                 break;
 
             case GameEvents.HelpDialogue:
 
-                obj = GameObject.Instantiate(Resources.Load("prefabs/HelpDialogue")) as GameObject;
-                obj.transform.SetParent(this.transform.parent, false);
+                dialogue = GameObject.Instantiate(Resources.Load("prefabs/HelpDialogue")) as GameObject;
+                dialogue.transform.SetParent(this.transform.parent, false);
 
                 AudioManager.Instance.Play("Open");
                 break;
@@ -76,8 +76,8 @@ public class OptionsDialogue : MonoBehaviour {
 
             case GameEvents.NotificationsDialogue:
 
-                obj = GameObject.Instantiate(Resources.Load("prefabs/Dialogue")) as GameObject;
-                obj.transform.SetParent(this.transform.parent, false);
+                dialogue = GameObject.Instantiate(Resources.Load("prefabs/Dialogue")) as GameObject;
+                dialogue.transform.SetParent(this.transform.parent, false);
 
                 AudioManager.Instance.Play("Open");
                 break;
