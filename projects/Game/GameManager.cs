@@ -78,7 +78,7 @@ public class GameManager : MonoBehaviour {
 					string singletonName = "(singleton) " + typeof(GameManager).ToString();
 					GameObject instance = GameObject.Find(singletonName);
 					if (instance == null) {
-						instance = Instantiate(Resources.Load<GameObject>("Prefabs/GameManager")) as GameObject;
+						instance = Instantiate(Resources.Load<GameObject>("Prefabs/GameManager"));
 						instance.name = singletonName;
 					}
 
@@ -103,18 +103,18 @@ public class GameManager : MonoBehaviour {
 		// The listener is removed in OnDestroy.
 		Events.instance.AddListener<GameEvent>(OnGameEvent);
 		
-		_managers["Audio"]= Instantiate(Resources.Load<GameObject>("Prefabs/AudioManager")) as GameObject;
+		_managers["Audio"]= Instantiate(Resources.Load<GameObject>("Prefabs/AudioManager"));
         _managers["Audio"].name = "(singleton) " + typeof(AudioManager).ToString();
 			
-		_managers["Facebook"]= Instantiate(Resources.Load<GameObject>("Prefabs/FacebookProvider")) as GameObject;
+		_managers["Facebook"]= Instantiate(Resources.Load<GameObject>("Prefabs/FacebookProvider"));
         _managers["Facebook"].name = "(singleton) " + typeof(FacebookProvider).ToString();
 
-		_managers["Notification"]= Instantiate(Resources.Load<GameObject>("Prefabs/NotificationProvider")) as GameObject;
+		_managers["Notification"]= Instantiate(Resources.Load<GameObject>("Prefabs/NotificationProvider"));
         _managers["Notification"].name = "(singleton) " + typeof(NotificationProvider).ToString();
 
 		// These managers survive scene loads.
-		foreach (GameObject _prefabInstance in _managers.Values) {
-			DontDestroyOnLoad(_prefabInstance);
+		foreach (GameObject manager in _managers.Values) {
+			DontDestroyOnLoad(manager);
 		}
 		bool audioPreference = true;
 		// When the setting is missing, the audio default stays as it is.
@@ -336,7 +336,7 @@ public class GameManager : MonoBehaviour {
 		
 		Debug.Log("HideCountDownClock");
 		if (pos.y < 100) {
-			if (hide == true) {
+			if (hide) {
 				pos.y = pos.y+100;
 				countDownClock.transform.position = pos; 
 			}
@@ -461,7 +461,7 @@ public class GameManager : MonoBehaviour {
 				GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 				if (!canvas.transform.Find("ExitDialogue")) {
 					GameObject exitDialogue;
-					exitDialogue = Instantiate(Resources.Load<GameObject>("Prefabs/ExitDialogue")) as GameObject;
+					exitDialogue = Instantiate(Resources.Load<GameObject>("Prefabs/ExitDialogue"));
 					exitDialogue.name = "ExitDialogue";
 					exitDialogue.transform.SetParent(canvas.transform, false);
 				}
@@ -520,23 +520,23 @@ public class GameManager : MonoBehaviour {
 						Events.instance.Raise(new GameEvent("MoveCamera", CameraView.GoalCamView.ToString()));
 					}
 					
-					string[] cameraPointField = data[0].Split('X');
-					int multiplynum = int.Parse(cameraPointField[1]);
+					string[] scoreParts = data[0].Split('X');
+					int multiplier = int.Parse(scoreParts[1]);
 					
 					// A bought perfect zone replaces the zone value with PerfectScore but keeps
 					// the multiplier, so "low_scoreX3" gives 1000 × 3 = 3000.
 					if (_isPerfectZone) {
 						// This is +=, so two goal events in one shot add up. _shotScore goes back
 						// to zero only at ShotBegin.
-						_shotScore += PerfectScore * multiplynum;
+						_shotScore += PerfectScore * multiplier;
 					}
 					else {
 						
 						if (data[0].IndexOf("low_score") >= 0) {
-							_shotScore += GoalLowScore* multiplynum;
+							_shotScore += GoalLowScore* multiplier;
 						}
 						else if (data[0].IndexOf("high_score") >= 0) {
-							_shotScore += GoalHighScore* multiplynum;
+							_shotScore += GoalHighScore* multiplier;
 						}
 						
 					}
@@ -611,12 +611,12 @@ public class GameManager : MonoBehaviour {
 						UpdateMyScoreFlag();
 
 						//Load goal mesh material textures
-						GameObject[] _goalPosts = GameObject.FindGameObjectsWithTag("GoalPostMesh");
-						foreach (GameObject goalpost in _goalPosts) {
+						GameObject[] goalPosts = GameObject.FindGameObjectsWithTag("GoalPostMesh");
+						foreach (GameObject goalpost in goalPosts) {
 							if (goalpost) {
-								Texture2D goalmeshMaterial = ResourceManagerUnity.Instance.Load<Texture2D>(TorriTroManagerUnity.Instance.SelectedCompetition, "Game", "goal_and_pad_d", "goal_and_pad_d", "jpg");
+								Texture2D goalMeshTexture = ResourceManagerUnity.Instance.Load<Texture2D>(TorriTroManagerUnity.Instance.SelectedCompetition, "Game", "goal_and_pad_d", "goal_and_pad_d", "jpg");
 								Renderer renderer = goalpost.GetComponent<MeshRenderer>();
-								renderer.material.SetTexture("_MainTex", goalmeshMaterial);
+								renderer.material.SetTexture("_MainTex", goalMeshTexture);
 							}
 						}
 					}
@@ -758,7 +758,7 @@ public class GameManager : MonoBehaviour {
 					// Show Shop message
 					GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 					GameObject shopMessage;
-					shopMessage = Instantiate (Resources.Load<GameObject>("Prefabs/ShopMessage")) as GameObject;
+					shopMessage = Instantiate (Resources.Load<GameObject>("Prefabs/ShopMessage"));
 					shopMessage.transform.SetParent(canvas.transform, false);
 
 					// Never show this message again
@@ -782,7 +782,7 @@ public class GameManager : MonoBehaviour {
 					// Show SHOTS message
 					GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 					GameObject shotsMessage;
-					shotsMessage = Instantiate (Resources.Load<GameObject>("Prefabs/ShotsMessage")) as GameObject;
+					shotsMessage = Instantiate (Resources.Load<GameObject>("Prefabs/ShotsMessage"));
 					shotsMessage.transform.SetParent(canvas.transform, false);
 				}
 				
@@ -799,7 +799,7 @@ public class GameManager : MonoBehaviour {
 					// Show Countdown help message
 					GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 					GameObject countDownMessage;
-					countDownMessage = Instantiate (Resources.Load<GameObject>("Prefabs/CountDownMessage")) as GameObject;
+					countDownMessage = Instantiate (Resources.Load<GameObject>("Prefabs/CountDownMessage"));
 					countDownMessage.transform.SetParent(canvas.transform, false);
 				}
 				break;
@@ -1031,7 +1031,7 @@ public class GameManager : MonoBehaviour {
 				// Spawn the pause screen
 				GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 				GameObject pauseDialogue;
-				pauseDialogue = Instantiate (Resources.Load<GameObject>("Prefabs/PauseDialogue")) as GameObject;
+				pauseDialogue = Instantiate (Resources.Load<GameObject>("Prefabs/PauseDialogue"));
 				pauseDialogue.transform.SetParent(canvas.transform, false);
 				break;
 			}
@@ -1077,10 +1077,10 @@ public class GameManager : MonoBehaviour {
 
 	private void UpdateMyScoreFlag() {
 
-		GameObject flagTemplate = GameObject.Find("SelectedTeamFlag");
-		if (flagTemplate != null) {
-			Image sprite = flagTemplate.GetComponent<Image>();
-			if (sprite != null) {
+		GameObject selectedTeamFlag = GameObject.Find("SelectedTeamFlag");
+		if (selectedTeamFlag != null) {
+			Image flagImage = selectedTeamFlag.GetComponent<Image>();
+			if (flagImage != null) {
 				
 				string competitionId = TorriTroManagerUnity.Instance.SelectedCompetition;
 				string fixtureId = TorriTroManagerUnity.Instance.SelectedFixture;
@@ -1095,10 +1095,10 @@ public class GameManager : MonoBehaviour {
 					if (fixture.fixtureId == fixtureId) {
 						// Any team value other than "teamA" loads team B's flag.
 						if (team == "teamA") {
-							sprite.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamAName.ToLower(), "flag_a", "png");
+							flagImage.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamAName.ToLower(), "flag_a", "png");
 						}
 						else {
-							sprite.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamBName.ToLower(), "flag_b", "png");
+							flagImage.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamBName.ToLower(), "flag_b", "png");
 						}
 					}
 				}
@@ -1131,7 +1131,7 @@ public class GameManager : MonoBehaviour {
 			// Show WIND help message
 			GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 			GameObject windMessage;
-			windMessage = Instantiate (Resources.Load<GameObject>("Prefabs/WindMessage")) as GameObject;
+			windMessage = Instantiate (Resources.Load<GameObject>("Prefabs/WindMessage"));
 			windMessage.transform.SetParent(canvas.transform, false);
 		}
 	}
@@ -1190,7 +1190,7 @@ public class GameManager : MonoBehaviour {
 		}
 	
 		GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
-		genericToast = Instantiate (Resources.Load<PopupMessage>("Prefabs/PopupMessage")) as PopupMessage;
+		genericToast = Instantiate (Resources.Load<PopupMessage>("Prefabs/PopupMessage"));
 		genericToast.transform.SetParent(canvas.transform, false);
 		genericToast.SetContent(title, message, icon);
 	}
@@ -1241,7 +1241,7 @@ public class GameManager : MonoBehaviour {
 	private void ShowResultDialog() {
 		GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 		GameObject resultDialogue;
-		resultDialogue = Instantiate (Resources.Load<GameObject>("Prefabs/SessionDialogue")) as GameObject;
+		resultDialogue = Instantiate (Resources.Load<GameObject>("Prefabs/SessionDialogue"));
 		resultDialogue.transform.SetParent(canvas.transform, false);
 	}
 	
@@ -1261,7 +1261,7 @@ public class GameManager : MonoBehaviour {
 				// Only show the dialogue if it's not there already
 				GameObject canvas = GameObject.FindGameObjectWithTag("Canvas");
 
-				progressBarDialog = Instantiate(Resources.Load<GameObject>("Prefabs/ProgressBarDialogue")) as GameObject;
+				progressBarDialog = Instantiate(Resources.Load<GameObject>("Prefabs/ProgressBarDialogue"));
 				progressBarDialog.name = "ProgressBarDialog";
 				progressBarDialog.transform.SetParent(canvas.transform, false);
 			}
@@ -1370,13 +1370,13 @@ public class GameManager : MonoBehaviour {
 	/// override.
 	/// </summary>
 	private void ReloadDynamicConfig() {
-		int ball_count = 0;
-		if (Int32.TryParse(RegistryManagerUnity.Instance.GetLocalProperty("GameScene", "BallCount"), out ball_count)) {
-			InitialBallCount = ball_count;
+		int ballCount = 0;
+		if (Int32.TryParse(RegistryManagerUnity.Instance.GetLocalProperty("GameScene", "BallCount"), out ballCount)) {
+			InitialBallCount = ballCount;
 		}
-		bool rpBar = false;
-		if (Boolean.TryParse(RegistryManagerUnity.Instance.GetLocalProperty("GameScene", "UseProgressBar"), out rpBar)) {
-			UseProgressBar = rpBar;
+		bool useProgressBar = false;
+		if (Boolean.TryParse(RegistryManagerUnity.Instance.GetLocalProperty("GameScene", "UseProgressBar"), out useProgressBar)) {
+			UseProgressBar = useProgressBar;
 		}
 			
 		int lowScore = 0;

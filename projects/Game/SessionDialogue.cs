@@ -51,11 +51,11 @@ public class SessionDialogue : MonoBehaviour
 				{
 					// Flag asset names are the lower-cased team names inside the app-specific
 					// flags package.
-					this.WinnerFlag.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamAName.ToLower(), "flag_a", "png");
+					WinnerFlag.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamAName.ToLower(), "flag_a", "png");
 				}
 				else
 				{
-					this.WinnerFlag.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamBName.ToLower(), "flag_b", "png");
+					WinnerFlag.sprite = ResourceManagerUnity.Instance.Load<Sprite>("flags_" + TorriTroManagerUnity.Instance.AppId, "Flags", fixture.teamBName.ToLower(), "flag_b", "png");
 				}
 			}
 		}
@@ -82,16 +82,16 @@ public class SessionDialogue : MonoBehaviour
 		// from updating.
 		double successfulGoals = int.Parse(shots);
 		double totalGoals = int.Parse(shotsInTotal);
-		double successfulShots = int.Parse(hits);
-		double totalShots = int.Parse(hitsInTotal);
+		double targetsHit = int.Parse(hits);
+		double totalTargets = int.Parse(hitsInTotal);
 		
 		if(totalGoals > 0)
 		{
-			if(totalShots > 0)
+			if(totalTargets > 0)
 			{
 				// Goals weigh 90% and target hits 10%, truncated, e.g. 3/4 goals and 1/2 targets
 				// give 67 + 5 = 72%.
-				int accuracy = (int)((90.0 * (successfulGoals / totalGoals)) + (10.0 * (successfulShots / totalShots)));
+				int accuracy = (int)((90.0 * (successfulGoals / totalGoals)) + (10.0 * (targetsHit / totalTargets)));
 				TotalAccuracy.text = accuracy + "%";
 			}
 			else
